@@ -407,10 +407,14 @@ public static class Catalog
 
     public static int IndexOf(string id)
     {
-        // Unknown ids throw here rather than returning -1, so Get never indexes out of range.
-        if (!IndexById.TryGetValue(id, out int index)) throw new ArgumentException("Créature inconnue : " + id, nameof(id));
-        return index;
+        // Unknown ids give -1, which Pool and SeasonDef.Validate test for; Get throws on them instead.
+        return IndexById.TryGetValue(id, out int index) ? index : -1;
     }
 
-    public static CreatureDef Get(string id) => All[IndexOf(id)];
+    public static CreatureDef Get(string id)
+    {
+        int index = IndexOf(id);
+        if (index < 0) throw new ArgumentException("Créature inconnue : " + id, nameof(id));
+        return All[index];
+    }
 }

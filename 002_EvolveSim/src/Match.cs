@@ -146,7 +146,7 @@ public sealed class Match
     private static readonly int[] CenterOut = [3, 2, 4, 1, 5, 0, 6];
     public static List<int> PreferredCells(Role role)
     {
-        bool front = role == Role.Tank || role == Role.Blade || role == Role.Beast;
+        bool front = role == Role.Guardian || role == Role.Blade || role == Role.Beast;
         var cells = new List<int>();
         for (int k = 0; k < Arena.Rows; k++)
         {
