@@ -266,33 +266,33 @@ namespace Mibera
             switch (e.Type)
             {
                 // Chant sans projectile : imposé dans l'émission, de part et d'autre.
-                case CombatEventType.CastChargeUp:
+                case CombatEventType.AttackStart:
                     // The event amount is a duration in ticks, converted to seconds here.
                     if (src != null) src.Windup(dst != null ? dst.transform : null, e.Amount * Tick);
                     break;
                 case CombatEventType.Attack:
-                    // Ranged attackers get their visual from AttackProjectile, so the plain attack
+                    // Ranged attackers get their visual from Projectile, so the plain attack
                     // event is skipped for them.
                     if (src == null || src.Ranged) break;
                     // Un trait long dans le sprite reste projeté derrière le geste réellement perceptible.
                     src.Strike(dst != null ? dst.transform : null, IsCrit(e));
                     break;
-                case CombatEventType.AttackProjectile:
+                case CombatEventType.Projectile:
                     if (src == null || dst == null) break;
                     src.Shoot(dst.transform);
-                    bool eagle = Catalog.Get(src.HeroId).Role == Role.Caster;
+                    bool eagle = Catalog.Get(src.HeroId).Role == Role.Arcanist;
                     Fx.Shoot(src.WeaponTip, dst.transform, e.Amount * Tick,
                         Color.Lerp(src.Element, Color.white, 0.35f),
                         eagle ? 0.9f : 0.15f, // Gada : trajectoire convexe lue de loin
                         eagle ? 0.24f : 0.34f); // Tordin : couvert, plate et rapide
                     break;
-                case CombatEventType.CastChannel:
+                case CombatEventType.CastStart:
                     if (src != null) src.Channel(dst != null ? dst.transform : null, e.Amount * Tick);
                     break;
-                case CombatEventType.DamageTaken:
+                case CombatEventType.Damage:
                     if (dst == null) break;
                     // A hit counts as a cast only when it lands on the exact tick of the source's
-                    // last CastBegan.
+                    // last Cast.
                     bool cast = src != null && _castTick.TryGetValue(src.Id, out int ct) && ct == e.Tick;
                     bool crit = !cast && IsCrit(e);
                     float power = cast ? 1f : crit ? 0.8f :
@@ -300,7 +300,7 @@ namespace Mibera
                     // Without a source the hit is shown as coming from just behind the target.
                     var from = src != null ? src.transform.position : dst.transform.position - dst.transform.forward;
                     dst.Hurt(from, power);
-                    Sfx.Play(cast ? Snd.Heavy : Snd.Hit, cast ? 0.8f : 0.45f, 0.9f + UnityEngine.Random.value * 0.2f);
+                    Sfx.Play(cast ? Snd.HitHeavy : Snd.Hit, cast ? 0.8f : 0.45f, 0.9f + UnityEngine.Random.value * 0.2f);
                     if (src != null && !src.Ranged && !cast)
                     {
                         // Temps mort pour les coups au corps à corps.
@@ -317,39 +317,39 @@ namespace Mibera
                         cast || crit || e.Amount >= 150 ? 1.3f : 1f);
                     if (crit) Rig?.Shake(0.14f);
                     break;
-                case CombatEventType.Healed:
+                case CombatEventType.Heal:
                     if (dst == null || e.Amount <= 0) break;
                     Fx.Heal(dst.transform.position, new Color(0.45f, 1f, 0.5f));
                     Hud.Pop(dst.Chest + Vector3.up * 0.4f, "+" + e.Amount, new Color(0.45f, 1f, 0.45f), 0.9f);
                     break;
-                case CombatEventType.ShieldApplied:
+                case CombatEventType.Shield:
                     if (dst == null) break;
                     Fx.Ring(new Vector3(dst.transform.position.x, 0.04f, dst.transform.position.z), 1.3f,
                         new Color(1f, 0.9f, 0.55f), 0.5f);
                     Fx.Impact(dst.Chest, Vector3.up, new Color(1f, 0.92f, 0.6f), 0.2f);
                     break;
-                case CombatEventType.Missed when dst != null:
+                case CombatEventType.Miss when dst != null:
                     Hud.Pop(dst.Chest + Vector3.up * 0.4f, Loc.T("miss"), new Color(0.85f, 0.85f, 0.9f), 0.8f);
                     break;
-                case CombatEventType.Dodged when dst != null:
+                case CombatEventType.Dodge when dst != null:
                     dst.Dodge();
                     Hud.Pop(dst.Chest + Vector3.up * 0.4f, Loc.T("dodge"), new Color(0.85f, 0.95f, 1f), 0.8f);
                     break;
-                case CombatEventType.StunApplied when dst != null:
+                case CombatEventType.Stun when dst != null:
                     dst.SetStunned(true);
                     break;
-                case CombatEventType.Leapt when src != null:
+                case CombatEventType.Leap when src != null:
                     _leapTick[src.Id] = e.Tick;
                     // For a leap, the event amount carries the landing cell.
                     src.Leap(Pos(e.Amount), 0.36f);
                     break;
-                case CombatEventType.CastBegan when src != null:
+                case CombatEventType.Cast when src != null:
                     _castTick[src.Id] = e.Tick;
                     src.Release(dst != null ? dst.transform : null);
                     Sfx.Play(Snd.Cast, 0.6f, 1f);
                     CastFx(src, dst);
                     break;
-                case CombatEventType.UnitKilled when dst != null:
+                case CombatEventType.Death when dst != null:
                     dst.Die();
                     Sfx.Play(Snd.Death, 0.7f, 1f);
                     Rig?.Shake(0.22f);
@@ -367,9 +367,9 @@ namespace Mibera
             // events sharing its tick.
             int i = Mathf.Clamp(_nextEvent - 1, 0, events.Count - 1);
             for (int j = i; j >= 0 && events[j].Tick == e.Tick; j--)
-                if (events[j].Type == CombatEventType.CriticalStack && events[j].Src == e.Src && events[j].Dst == e.Dst) return true;
+                if (events[j].Type == CombatEventType.Crit && events[j].Src == e.Src && events[j].Dst == e.Dst) return true;
             for (int j = i + 1; j < events.Count && events[j].Tick == e.Tick; j++)
-                if (events[j].Type == CombatEventType.CriticalStack && events[j].Src == e.Src && events[j].Dst == e.Dst) return true;
+                if (events[j].Type == CombatEventType.Crit && events[j].Src == e.Src && events[j].Dst == e.Dst) return true;
             return false;
         }
 
@@ -430,12 +430,12 @@ namespace Mibera
         {
             switch (o)
             {
-                case Origin.Feu: return new Color(1f, 0.6f, 0.25f);
-                case Origin.Pierre: return new Color(0.55f, 0.95f, 0.3f);
-                case Origin.Lumiere: return new Color(1f, 0.88f, 0.45f);
-                case Origin.Brume: return new Color(0.4f, 0.95f, 0.65f);
-                case Origin.Frimas: return new Color(0.55f, 0.85f, 1f);
-                case Origin.Sang: return new Color(1f, 0.38f, 0.2f);
+                case Origin.Cendres: return new Color(1f, 0.6f, 0.25f);
+                case Origin.Sylvanie: return new Color(0.55f, 0.95f, 0.3f);
+                case Origin.Aubeval: return new Color(1f, 0.88f, 0.45f);
+                case Origin.Ossuaire: return new Color(0.4f, 0.95f, 0.65f);
+                case Origin.Fer: return new Color(0.55f, 0.85f, 1f);
+                case Origin.Horde: return new Color(1f, 0.38f, 0.2f);
                 default: return Color.white;
             }
         }

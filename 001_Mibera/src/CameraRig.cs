@@ -203,12 +203,12 @@ namespace Mibera
             {
                 // Vue perchée sur l'autel, décalée latéralement selon le format.
                 rot = Quaternion.Euler(16f, 0f, 0f);
-                var focus = new Vector3(0f, 1.05f, 0.4f);
+                var focusL = new Vector3(0f, 1.05f, 0.4f);
                 float aspectL = _cam != null ? _cam.aspect : 1.7778f;
                 float tanHalfL = Mathf.Tan(Mathf.Deg2Rad * (_cam != null ? _cam.fieldOfView : 32f) * 0.5f) * aspectL;
                 // Shifts sideways by 14% of the half-width seen at 7.2 units, so the offset
                 // follows the aspect ratio.
-                pos = focus - rot * Vector3.forward * 7.2f - new Vector3(0.14f * tanHalfL * 7.2f, 0f, 0f);
+                pos = focusL - rot * Vector3.forward * 7.2f - new Vector3(0.14f * tanHalfL * 7.2f, 0f, 0f);
                 return;
             }
 

@@ -1086,7 +1086,7 @@ namespace Mibera
         void Flash(Vector3 p, Color c, float intensity, float range, float life)
         {
             // No point lights are used at Mobile quality.
-            if (Quality.Current == Quality.Level.Mobile) return;
+            if (Quality.Current == Quality.Tier.Low) return;
             Light l = _lights.Find(x => !x.gameObject.activeSelf);
             if (l == null)
             {

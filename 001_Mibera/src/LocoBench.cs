@@ -201,7 +201,7 @@ namespace Mibera
 				// destroyed on this path.
 				if (caster == null) continue;
 				var ability = def.Base.Ability;
-				var dst = ability.Target == TargetRule.Self ? null : ability.Target == TargetRule.Ally ? ally : foe;
+				var dst = ability.Target == TargetRule.Self ? null : ability.Target == TargetRule.LowestHpAlly ? ally : foe;
 				caster.Foe = foe.transform;
 				// Atan2(dx, dz) gives a Unity yaw in degrees, so each unit faces the other.
 				caster.Place(casterPos, Mathf.Atan2(foePos.x - casterPos.x, foePos.z - casterPos.z) * Mathf.Rad2Deg);

@@ -161,4 +161,7 @@ namespace Mibera
 			Apply();
 		}
 	}
+
+	/// <summary>Les pistes de Music ; None, la valeur de départ, est le silence.</summary>
+	public enum Track { None, Lobby, Planning, Combat }
 }

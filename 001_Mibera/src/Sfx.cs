@@ -156,4 +156,11 @@ namespace Mibera
             public int Last = -1;
         }
     }
+
+    /// Les sons de la table, dans son ordre : CardRare suit CardReveal.
+    public enum Snd
+    {
+        Click, Buy, Sell, Reroll, LevelUp, Ready, Hit, HitHeavy, Cast, Death,
+        Win, Lose, RoundWon, RoundLost, ChestDrop, ChestKnock, ChestBurst, CardReveal, CardRare, Coin
+    }
 }

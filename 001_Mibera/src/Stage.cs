@@ -19,7 +19,7 @@ namespace Mibera
             l.color = new Color(1f, 0.93f, 0.82f);
             l.intensity = 1.25f;
             // Ombres dures en qualité basse, douces sinon.
-            l.shadows = Quality.Current == Quality.Level.Low ? LightShadows.Hard : LightShadows.Soft;
+            l.shadows = Quality.Current == Quality.Tier.Low ? LightShadows.Hard : LightShadows.Soft;
             l.shadowStrength = 0.75f;
 
             // Trilight uses the sky, equator and ground colours below in place of a skybox.

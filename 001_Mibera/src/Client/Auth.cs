@@ -13,7 +13,8 @@ namespace Mibera.Client
 {
     public static class Auth
     {
-        public const string Url = "https://api.service.example";
+        // -auth points a run at another sign-in host, such as one on this machine.
+        public static string Url => GameApp.Arg("-auth") ?? "https://api.service.example";
         const string AnonKey = "YOUR_ANON_KEY";
         const string PrefKey = "mibera.auth";
 

@@ -192,7 +192,7 @@ public sealed class Coach : MonoBehaviour
 
     void Show(Tip tip)
     {
-        var bubble = Ui.Panel(_root, "Conseil", new Color(0.12f, 0.20f, 0.42f, 0.97f), border: true);
+        var bubble = Ui.Panel(_root, "Conseil", new Color(0.12f, 0.20f, 0.42f, 0.97f), frame: true);
         _bubble = bubble.gameObject;
         Ui.At(bubble.rectTransform, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(-40, 300), new Vector2(820, 170));
         Ui.At(Ui.Icon(bubble.transform, "star", 38).rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(18, -14), new Vector2(38, 38));

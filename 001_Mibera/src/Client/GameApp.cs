@@ -32,12 +32,12 @@ namespace Mibera.Client {
       I = this;
       Loc.Init(Arg("-lang"));
       Accessibility.Detect();
-      Api.Server = Arg("-server") ?? PlayerPrefs.GetString("mibera.server", "https://api.games.example/mibera");
+      Api.Server = Arg("-server") ?? PlayerPrefs.GetString("mibera.server", Api.DefaultServer);
 
       Autoplay = Has("-autoplay") || Has("-tour");
       Rig = CameraRig.Create(transform);
       string q = Arg("-quality");
-      Quality.Apply(q == "low" ? Quality.Tier.Low : q == "medium" ? Quality.Tier.Medium : Quality.Tier.High);
+      Quality.Apply(q == "low" ? Quality.Tier.Low : q == "medium" ? Quality.Tier.Medium : q == null ? Quality.Detect() : Quality.Tier.High);
       SettingsScreen.ApplySaved();
       Sfx.Init(transform);
       Music.Init(this);

@@ -128,7 +128,7 @@ public sealed class Podium : MonoBehaviour
         var width = Mathf.Clamp(Mathf.RoundToInt(slot.rect.width * px), 256, 2048);
         var height = Mathf.Clamp(Mathf.RoundToInt(slot.rect.height * px), 128, 1024);
         // Mobile renders without MSAA, and other tiers use 4x.
-        _rt = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32) { name = "Podium", antiAliasing = Quality.Current == QualityTier.Mobile ? 1 : 4 };
+        _rt = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32) { name = "Podium", antiAliasing = Quality.Current == Quality.Tier.Low ? 1 : 4 };
 
         var camGo = new GameObject("CameraPodium");
         camGo.transform.SetParent(transform, false);

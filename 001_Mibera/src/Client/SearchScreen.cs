@@ -49,9 +49,9 @@ public sealed class SearchScreen : MonoBehaviour
     {
         Ui.Fill(Ui.Rect(root, "Voile", new Color(0.06f, 0.03f, 0.10f, 0.6f)).rectTransform, 0f);
 
-        var panel = Ui.Panel(root, "Salon", Ui.Plum, strong: true);
+        var panel = Ui.Panel(root, "Salon", Ui.Plum, frame: true);
         Ui.At(panel.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1180, 520));
-        _title = Ui.Label(panel.transform, "", 44, Ui.Gold, TextAnchor.MiddleCenter, bold: true);
+        _title = Ui.Label(panel.transform, "", 44, Ui.Gold, TextAnchor.MiddleCenter, display: true);
         Ui.At(_title.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0, -30), new Vector2(1100, 60));
 
         var seats = Ui.Node(panel.transform, "Places");
@@ -75,13 +75,13 @@ public sealed class SearchScreen : MonoBehaviour
             _faces.Add(face);
         }
 
-        _found = Ui.Label(panel.transform, "", 30, Ui.Cream, TextAnchor.MiddleCenter, bold: true);
+        _found = Ui.Label(panel.transform, "", 30, Ui.Cream, TextAnchor.MiddleCenter, display: true);
         Ui.At(_found.rectTransform, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(-200, 150), new Vector2(500, 44));
-        _time = Ui.Label(panel.transform, "", 30, Ui.Muted, TextAnchor.MiddleCenter, bold: true);
+        _time = Ui.Label(panel.transform, "", 30, Ui.Muted, TextAnchor.MiddleCenter, display: true);
         Ui.At(_time.rectTransform, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(240, 150), new Vector2(300, 44));
 
         // The reason of the wait: what the room is gathering for.
-        _hint = Ui.Label(panel.transform, "", 20, Ui.Muted, TextAnchor.MiddleCenter, bold: true);
+        _hint = Ui.Label(panel.transform, "", 20, Ui.Muted, TextAnchor.MiddleCenter, display: true);
         Ui.At(_hint.rectTransform, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 108), new Vector2(1080, 34));
         Ui.Fit(_hint, 12);
 

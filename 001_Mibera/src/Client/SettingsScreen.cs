@@ -1,5 +1,4 @@
 using System;
-using Mibera.Sim;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -174,7 +173,7 @@ namespace Mibera.Client {
                 if (Coach.Enabled) Coach.Reset();
                 Render();
             }, 20).Rect.sizeDelta = new Vector2(420, 56);
-            var hint = Ui.Label(box, Loc.T("coach.settingHint"), 19, Ui.Muted, anchor: TextAnchor.UpperLeft, wrap: true);
+            var hint = Ui.Label(box, Loc.T("coach.settingHint"), 19, Ui.Muted, anchor: TextAnchor.UpperLeft);
             Ui.At(hint.rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(62, y - 116), new Vector2(940, 34));
             Ui.Fit(hint, 11);
 
@@ -211,13 +210,13 @@ namespace Mibera.Client {
             }, 24);
             Ui.At(join.Rect, new Vector2(0, 1), new Vector2(0, 1), new Vector2(720, y - 52), new Vector2(280, 56));
 
-            var srvHint = Ui.Label(box, Loc.T("pc.serverHint"), 19, Ui.Muted, anchor: TextAnchor.UpperLeft, wrap: true);
+            var srvHint = Ui.Label(box, Loc.T("pc.serverHint"), 19, Ui.Muted, anchor: TextAnchor.UpperLeft);
             Ui.At(srvHint.rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(62, y - 116), new Vector2(940, 34));
             Ui.Fit(srvHint, 11);
 
             // Confidentialité + suppression du profil (RGPD).
             var foot = Row(box, y - 166, 50);
-            Ui.Button(foot, Loc.T("ui.privacy"), Look.Ghost, () => Application.OpenURL("https://api.games.studio.example/legal/mibera/privacy/"), 20)
+            Ui.Button(foot, Loc.T("ui.privacy"), Look.Ghost, () => Application.OpenURL(Api.PrivacyUrl), 20)
                 .Rect.sizeDelta = new Vector2(420, 50);
             // An account with a linked session is managed from the account screen, which covers
             // all its profiles. Only a profile with no session can be deleted from here.

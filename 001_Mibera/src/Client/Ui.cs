@@ -468,4 +468,6 @@ namespace Mibera.Client
         }
     }
 
+    /// <summary>Le style d'un bouton (voir Ui.Colors).</summary>
+    public enum Look { Yellow, Green, Red, Blue, Plum, Ghost }
 }
