@@ -175,7 +175,7 @@ namespace UnityEngine {
     }
   }
 
-  public enum KeyCode { None, Return, Escape, Space, RightArrow, LeftArrow, C, L, Q, R, S }
+  public enum KeyCode { None, Return, Escape, Space, RightArrow, LeftArrow, C, L, Q, R, S, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, D, F, Tab }
 
   public static class Input {
     internal static readonly HashSet<KeyCode> keys = new();

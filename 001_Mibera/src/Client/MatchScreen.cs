@@ -25,6 +25,7 @@ namespace Mibera.Client {
     StateDto _s;
     int _seen, _readyRound, _armed = -1;
     bool _fighting, _ended;
+    Coroutine _loop;
     float _deadline;
     UnitDto _selected;
     Text _round, _timer, _gold, _level, _hp, _streak, _info;
@@ -43,7 +44,8 @@ namespace Mibera.Client {
     }
 
     public void Hide() {
-      StopAllCoroutines();
+      if (_loop != null) StopCoroutine(_loop);
+      _loop = null;
       _token = null;
       _s = null;
       if (_board != null) { _board.Show(false); _board.Clear(); }
@@ -72,7 +74,7 @@ namespace Mibera.Client {
       _app.Rig.CurrentMode = CameraRig.Mode.Match;
       _board.Show(true);
       Music.Play(Track.Planning);
-      StartCoroutine(Loop());
+      _loop = StartCoroutine(Loop());
     }
 
     /// <summary>A component or a recipe, drawn as the colour and icon of its components.</summary>
@@ -274,7 +276,7 @@ namespace Mibera.Client {
       // One choice at a time, the new 2★ first; each stays up until it is made.
       UnitDto pending = owned.FirstOrDefault(u => u.pending);
       if (_modalKey == "quit") { } // left up until answered
-      else if (pending != null) Branch(pending);
+      else if (pending != null) ChooseBranch(pending);
       else if (s.phase == "Planning" && me.augmentOffer != null && me.augmentOffer.Any(a => a != null)) Augment(me.augmentOffer);
       else if (s.phase == "Planning" && s.carousel.Count > 0 && me.carouselPick < 0) Carousel(s.carousel);
       else CloseModal();
@@ -419,11 +421,11 @@ namespace Mibera.Client {
       if (r.error != null) _app.Toast.Show(Loc.T("match.error"));
       Apply(r.state);
       // The match ends at once: no fight still to show holds the placement back.
-      if (_s.Over && !_fighting) { StopAllCoroutines(); End(); }
+      if (_s.Over && !_fighting) { StopCoroutine(_loop); End(); }
     }
 
     // ---------------------------------------------------------------------------------------------
-    void Branch(UnitDto u) {
+    void ChooseBranch(UnitDto u) {
       if (!Modal("branch" + u.id, Loc.T("match.branch", "name", Loc.Name(u.creature)))) return;
       foreach (string b in new[] { "A", "B" })
         Option(Loc.Name(u.creature, b), Look.Yellow, () => _ = Act(new { cmd = "branch", unit = u.id, branch = b }, Snd.LevelUp), Ui.Portrait(u.creature, b));
