@@ -112,6 +112,9 @@ namespace UnityEngine {
     public float time { get; set; }
     public float minVertexDistance { get; set; }
     public AnimationCurve widthCurve { get; set; }
+    public float widthMultiplier { get; set; } = 1f;
+    public bool emitting { get; set; } = true;
+    public void Clear() {}
   }
 
   public enum LightType { Spot, Directional, Point }
