@@ -26,7 +26,7 @@ namespace Mibera.Client {
     int _seen, _readyRound, _armed = -1;
     bool _fighting, _ended;
     Coroutine _loop;
-    float _deadline;
+    float _deadline, _planAt;
     UnitDto _selected;
     Text _round, _timer, _gold, _level, _hp, _streak, _info;
     RectTransform _xpFill;
@@ -74,6 +74,7 @@ namespace Mibera.Client {
       _app.Rig.CurrentMode = CameraRig.Mode.Match;
       _board.Show(true);
       Music.Play(Track.Planning);
+      _planAt = Time.unscaledTime;
       _loop = StartCoroutine(Loop());
     }
 
@@ -231,7 +232,8 @@ namespace Mibera.Client {
         if (_s.resultsCount > _seen && !_ended) yield return Fight(_s.resultsCount);
         if (_ended) yield break;
         if (_s.Over) { End(); yield break; }
-        if (_app.Autoplay && _s.phase == "Planning" && !_s.ready && _readyRound != _s.round) Ready();
+        // Autoplay leaves the planning up a moment, so a capture sees each round's board.
+        if (_app.Autoplay && _s.phase == "Planning" && !_s.ready && _readyRound != _s.round && Time.unscaledTime > _planAt + 2f) Ready();
         yield return new WaitForSeconds(.5f);
       }
     }
@@ -525,6 +527,7 @@ namespace Mibera.Client {
       if (_s.Over) yield break;
       Music.Play(Track.Planning);
       _board.Show(true);
+      _planAt = Time.unscaledTime;
       Refresh();
     }
 
