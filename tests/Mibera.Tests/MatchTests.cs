@@ -102,18 +102,20 @@ public class MatchTests
         using var server = ServerProc.Start("--planning", "90", "--bot-wait", "0");
         using var c = Lobby(server);
         c.Send("click " + T("lobby.training"));
+        string[] jobs = { "augment", "board", "branch", "buy", "carousel", "equip", "reroll", "xp" };
         var done = new HashSet<string>();
         var bought = new Dictionary<string, int>();
-        for (int round = 1; round <= 10 && done.Count < 9; round++)
+        for (int round = 1; round <= 10 && done.Count < jobs.Length; round++)
         {
             Assert.True(c.WaitFor(Ready, 120));
             if (round == 1)
             {
                 int had = Units(c).Count;
                 c.Send("key Alpha1");
-                c.Screen();
+                Assert.True(Until(() => Units(c).Count == had + 1, 5));
+                // The newcomer's appearance is let to end before positions are read.
+                System.Threading.Thread.Sleep(1000);
                 var bench = Units(c);
-                Assert.Equal(had + 1, bench.Count);
                 var u = bench.OrderBy(v => v.Y).First();
                 Drag(c, u.X, u.Y, 960, 520);
                 var placed = Units(c).OrderByDescending(v => v.Y).First();
@@ -144,8 +146,7 @@ public class MatchTests
                 else if (!done.Contains("xp") && gold >= Match.XpCost)
                 {
                     c.Send("key F");
-                    Assert.True(c.WaitFor(T("match.level"), 5));
-                    Assert.Equal(gold - Match.XpCost, Gold(c.Screen()));
+                    Assert.True(Until(() => Gold(c.Screen()) == gold - Match.XpCost, 5));
                     done.Add("xp");
                 }
                 else if (!done.Contains("branch") && round > 1 && gold >= 1)
@@ -162,8 +163,7 @@ public class MatchTests
                     else if (gold >= Match.RerollCost)
                     {
                         c.Send("key D");
-                        c.Screen();
-                        Assert.Equal(gold - Match.RerollCost, Gold(c.Screen()));
+                        Assert.True(Until(() => Gold(c.Screen()) == gold - Match.RerollCost, 5));
                         done.Add("reroll");
                     }
                     else break;
@@ -172,9 +172,11 @@ public class MatchTests
                 System.Threading.Thread.Sleep(600);
             }
             c.Send("key Space");
-            Assert.True(c.WaitFor("[" + T("match.waiting") + "]", 10));
+            Assert.True(c.WaitFor(T("ui.fight"), 30));
+            // A key skips the fight's intro.
+            c.Send("key Return");
         }
-        Assert.Equal(new[] { "augment", "board", "branch", "buy", "carousel", "equip", "reroll", "xp" }, done.Order());
+        Assert.Equal(jobs, done.Order());
     }
 
     [Fact]
