@@ -9,6 +9,7 @@ namespace Server;
 public sealed class Profile {
   public string Id, Name, SeasonId = Game.Season.Id, SeasonBest = "";
   public int Points = Leagues.StartPoints, Rating = Leagues.StartRating, Wins, Losses, Draws, Games, Season = Game.Season.Number, Ecus;
+  public int Seen = -1;   // the last season whose screen was acknowledged: its news is shown once
   public League Best;
   public SeasonRewardDto Reward;
   public readonly Dictionary<string, int> Levels = new(), Cards = new();
@@ -28,7 +29,8 @@ public sealed class Ticket {
 }
 
 public static class Game {
-  public static readonly SeasonDef Season = SeasonDef.Base;
+  // A season with news to tell, as a live one has.
+  public static readonly SeasonDef Season = new() { Id = "s1", Number = 1, Rule = SeasonRules.Featured, Featured = { "elinor", "gunda", "zula" } };
   public static readonly Matchmaker Queue = new();
   public static readonly Random Rnd = new();
   static readonly Dictionary<string, Profile> Profiles = new();
@@ -70,13 +72,15 @@ public static class Game {
     var p = Get(id);
     return new ProfileDto {
       id = p.Id, name = p.Name, league = p.League.ToString(), points = p.Points, leagueFloor = Leagues.Floors[(int)p.League],
-      nextFloor = Leagues.NextFloor(p.League), wins = p.Wins, losses = p.Losses, draws = p.Draws, season = p.Season,
+      nextFloor = Leagues.NextFloor(p.League), wins = p.Wins, losses = p.Losses, draws = p.Draws, season = p.Seen,
       seasonBest = p.SeasonBest, seasonReward = p.Reward,
     };
   }
 
   public static ProfileDto Ack(string id) {
-    Get(id).Reward = null;
+    var p = Get(id);
+    p.Reward = null;
+    p.Seen = Season.Number;
     return ProfileOf(id);
   }
 

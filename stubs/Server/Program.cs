@@ -1,5 +1,6 @@
 // Stand-in for the game server and the sign-in service: one process on 127.0.0.1, everything in memory.
 using System.Globalization;
+using System.Security.Cryptography;
 using Mibera.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,6 +19,9 @@ public static class Program {
   public static readonly object Gate = new();
   public static long? PlanningMs, FightMs, UnlockMs;
   static Version _minClient, _latestClient;
+  static Version Latest => _latestClient ?? _minClient;
+  static string Installer => $"mibera-{Latest}.zip";
+  static byte[] InstallerBytes => System.Text.Encoding.UTF8.GetBytes("Mibera " + Latest);
   static Timer _clock;
   public static long Now => Environment.TickCount64;
 
@@ -65,8 +69,12 @@ public static class Program {
     const string A = "/mibera/api";
     Map(app, "GET", A + "/client", (c, b) => new ClientInfo {
       status = ClientOf(c) < _minClient ? "required" : ClientOf(c) < _latestClient ? "update" : "ok",
-      latest = _latestClient?.ToString(),
+      latest = Latest?.ToString(), installer = Latest == null ? null : Installer,
+      url = Latest == null ? null : $"http://{c.Request.Host}/mibera/download/{Installer}",
+      sha256 = Latest == null ? null : Convert.ToHexString(SHA256.HashData(InstallerBytes)).ToLowerInvariant(),
     });
+    // The installer the update points at: a few bytes standing in for the real package, hashed as it is served.
+    app.MapGet("/mibera/download/{file}", (string file) => file == Installer ? Results.Bytes(InstallerBytes, "application/zip") : Results.NotFound());
     Map(app, "POST", A + "/profile", (c, b) => Game.ProfileOf(Who(c, b)));
     Map(app, "GET", A + "/season", (c, b) => Game.SeasonOf());
     Map(app, "POST", A + "/profile/season/ack", (c, b) => Game.Ack(Who(c, b)));

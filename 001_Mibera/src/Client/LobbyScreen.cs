@@ -91,8 +91,10 @@ namespace Mibera.Client {
       _loadedAt = Time.unscaledTime;
       if (!Visible) return;
       Render();
-      // What the season brings is shown once: the ack tells the server it was seen.
-      if (_profile.seasonReward != null || _season.HasNews && _profile.season != _season.number) News();
+      // What the season brings is shown once: the ack tells the server it was seen. Autoplay leaves it
+      // for the player, as it does the rules, since it would cover the screens being driven.
+      if (_app.Autoplay) return;
+      if (_profile.seasonReward != null || _season.HasNews && _profile.season < _season.number) News();
       else if (string.IsNullOrEmpty(_profile.name)) AskName();
     }
 
@@ -293,8 +295,8 @@ namespace Mibera.Client {
         catch (Exception) { }
         if (!Visible) return;
         Render();
-        // The end of a season is when a name is chosen.
-        if (r != null || string.IsNullOrEmpty(_profile.name)) AskName();
+        // The season's screen is where the name is chosen.
+        AskName();
       });
     }
 

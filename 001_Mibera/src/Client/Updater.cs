@@ -25,7 +25,8 @@ namespace Mibera.Client {
       try { _info = await Api.Get<ClientInfo>("/api/client"); }
       catch (Exception) { return; }
       if (_info?.status == "required") Panel(true);
-      else if (_info?.status == "update" && !_offered) {
+      // Autoplay runs unattended: only an update it cannot do without stops it.
+      else if (_info?.status == "update" && !_offered && !GameApp.I.Autoplay) {
         _offered = true;
         Panel(false);
       }
