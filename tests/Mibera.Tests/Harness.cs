@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace Mibera.Tests;
+
+// The built server stand-in and host, run as a player would run them: each in its own process.
+static class Built
+{
+    static readonly DirectoryInfo Out = new(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+
+    public static string Repo
+    {
+        get
+        {
+            var dir = Out;
+            while (!File.Exists(Path.Combine(dir.FullName, "Program.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+    }
+
+    // Same configuration and framework as the tests themselves: bin/<Configuration>/<framework>.
+    public static string Dll(string project) =>
+        Path.Combine(Repo, "stubs", project, "bin", Out.Parent.Name, Out.Name, project + ".dll");
+
+    public static Process Run(string dll, string args, Action<string> line)
+    {
+        var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {args}")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8,
+        });
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) line(e.Data); };
+        p.ErrorDataReceived += (_, e) => { };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        return p;
+    }
+
+    public static void Stop(Process p)
+    {
+        if (!p.HasExited && !p.WaitForExit(5000)) p.Kill(true);
+        p.Dispose();
+    }
+}
+
+sealed class ServerProc : IDisposable
+{
+    public string Url;
+    Process _p;
+
+    public static ServerProc Start(params string[] flags)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var s = new ServerProc { Url = "http://127.0.0.1:" + port };
+        s._p = Built.Run(Built.Dll("Server"), port + " " + string.Join(" ", flags), _ => { });
+        // Ready once it takes connections.
+        for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); return s; }
+            catch (SocketException) when (DateTime.UtcNow < until) { }
+        }
+    }
+
+    public void Dispose()
+    {
+        _p.Kill(true);
+        Built.Stop(_p);
+    }
+}
+
+sealed class ClientProc : IDisposable
+{
+    readonly BlockingCollection<string> _lines = new();
+    Process _p;
+
+    // Its own data folder, so the settings of one client never reach another.
+    public static ClientProc Start(string serverUrl, params string[] flags)
+    {
+        var c = new ClientProc();
+        string data = Directory.CreateTempSubdirectory().FullName;
+        c._p = Built.Run(Built.Dll("Player"), $"-server {serverUrl}/mibera -auth {serverUrl} -data \"{data}\" " + string.Join(" ", flags), c._lines.Add);
+        return c;
+    }
+
+    public void Send(string cmd)
+    {
+        _p.StandardInput.WriteLine(cmd);
+        _p.StandardInput.Flush();
+    }
+
+    // What the host lists as shown, one line each, up to its closing ".".
+    public string Screen()
+    {
+        while (_lines.TryTake(out _)) { }
+        Send("screen");
+        var sb = new StringBuilder();
+        while (_lines.TryTake(out string line, 10000) && line != ".") sb.AppendLine(line);
+        return sb.ToString();
+    }
+
+    public bool WaitFor(string text, double seconds)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!_p.HasExited)
+        {
+            if (Screen().Contains(text)) return true;
+            if (DateTime.UtcNow > until) return false;
+            Thread.Sleep(250);
+        }
+        return false;
+    }
+
+    public bool Exited(double seconds) => _p.WaitForExit(TimeSpan.FromSeconds(seconds));
+
+    public void Dispose()
+    {
+        if (!_p.HasExited) Send("quit");
+        Built.Stop(_p);
+    }
+}
