@@ -55,7 +55,7 @@ namespace UnityEngine {
     internal static readonly List<Action> scenes = new();
     static readonly List<Object> _doomed = new();
     static readonly Dictionary<(Type, string), MethodInfo> _messages = new();
-    internal static readonly MainContext context = new();
+    internal static MainContext context = new();
     internal static int? pendingScene;
     internal static bool quitting, quit;
     static int _seq;
@@ -73,9 +73,13 @@ namespace UnityEngine {
       _audio = 0;
       Time.Reset();
       Input.EndFrame();
+      Array.Clear(Input.held);
+      Input.mousePosition = default;
+      UI.InputField.focused = null;
       Resources.cache.Clear();
       PlayerPrefs.Load();
       EventSystems.EventSystem.current = null;
+      context = new MainContext();
       SynchronizationContext.SetSynchronizationContext(context);
     }
 

@@ -27,7 +27,8 @@ namespace UnityEngine.StandIn {
       List<Button> shown = Walk().OfType<Button>().Where(b => b.IsInteractable()).ToList();
       Button hit = shown.LastOrDefault(b => Label(b) == label)
         ?? shown.LastOrDefault(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase));
-      hit?.onClick.Invoke();
+      // A listener that throws is logged, as the engine's event system does.
+      try { hit?.onClick.Invoke(); } catch (Exception e) { Debug.LogException(e); }
       return !(hit is null);
     }
 
