@@ -65,6 +65,8 @@ public sealed class Table {
     long now = Program.Now;
     while (true) {
       if (Phase == "Planning" && M.Phase == MatchPhase.Planning) {
+        // Once every human is out nobody watches: the match stays where it is.
+        if (!Humans.Any(s => M.Players[s.Index].Alive)) break;
         if (now < Deadline && Humans.Any(s => M.Players[s.Index].Alive && s.ReadyRound < M.Round)) break;
         foreach (var s in Seats)
           if (s.Bot != null && M.Players[s.Index].Alive) s.Bot.Plan(M, s.Index);
