@@ -1,5 +1,6 @@
 // Stand-in for the game server and the sign-in service: one process on 127.0.0.1, everything in memory.
 using System.Globalization;
+using System.Security.Cryptography;
 using Mibera.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -63,10 +64,17 @@ public static class Program {
 
   static void GameRoutes(WebApplication app) {
     const string A = "/mibera/api";
-    Map(app, "GET", A + "/client", (c, b) => new ClientInfo {
-      status = ClientOf(c) < _minClient ? "required" : ClientOf(c) < _latestClient ? "update" : "ok",
-      latest = _latestClient?.ToString(),
+    Map(app, "GET", A + "/client", (c, b) => {
+      var latest = _latestClient > _minClient ? _latestClient : _minClient;
+      string status = ClientOf(c) < _minClient ? "required" : ClientOf(c) < _latestClient ? "update" : "ok";
+      if (status == "ok") return new ClientInfo { status = status };
+      string site = "http://" + c.Request.Host + "/mibera/download";
+      return new ClientInfo { status = status, latest = latest.ToString(), url = site,
+        installer = site + "/mibera-" + latest + ".bin", sha256 = Convert.ToHexStringLower(SHA256.HashData(Installer(latest))) };
     });
+    // The installer is a placeholder file: the stand-in has no build to hand out, only bytes with a digest.
+    app.MapGet("/mibera/download", () => Results.Text("Mibera " + (_latestClient > _minClient ? _latestClient : _minClient), "text/plain"));
+    app.MapGet("/mibera/download/mibera-{v}.bin", (string v) => Results.Bytes(Installer(Version.Parse(v)), "application/octet-stream"));
     Map(app, "POST", A + "/profile", (c, b) => Game.ProfileOf(Who(c, b)));
     Map(app, "GET", A + "/season", (c, b) => Game.SeasonOf());
     Map(app, "POST", A + "/profile/season/ack", (c, b) => Game.Ack(Who(c, b)));
@@ -103,6 +111,8 @@ public static class Program {
         return Results.Text(error.ToString(Formatting.None), "application/json", statusCode: status?.Code ?? 400);
       }
     });
+
+  static byte[] Installer(Version v) => System.Text.Encoding.UTF8.GetBytes("mibera " + v + "\n");
 
   static string Arg(HttpContext c, string name) => (string)c.Request.RouteValues[name];
 
