@@ -19,9 +19,6 @@ public static class Program {
   public static readonly object Gate = new();
   public static long? PlanningMs, FightMs, UnlockMs;
   static Version _minClient, _latestClient;
-  static Version Latest => _latestClient ?? _minClient;
-  static string Installer => $"mibera-{Latest}.zip";
-  static byte[] InstallerBytes => System.Text.Encoding.UTF8.GetBytes("Mibera " + Latest);
   static Timer _clock;
   public static long Now => Environment.TickCount64;
 
@@ -67,14 +64,17 @@ public static class Program {
 
   static void GameRoutes(WebApplication app) {
     const string A = "/mibera/api";
-    Map(app, "GET", A + "/client", (c, b) => new ClientInfo {
-      status = ClientOf(c) < _minClient ? "required" : ClientOf(c) < _latestClient ? "update" : "ok",
-      latest = Latest?.ToString(), installer = Latest == null ? null : Installer,
-      url = Latest == null ? null : $"http://{c.Request.Host}/mibera/download/{Installer}",
-      sha256 = Latest == null ? null : Convert.ToHexString(SHA256.HashData(InstallerBytes)).ToLowerInvariant(),
+    Map(app, "GET", A + "/client", (c, b) => {
+      var latest = _latestClient > _minClient ? _latestClient : _minClient;
+      string status = ClientOf(c) < _minClient ? "required" : ClientOf(c) < _latestClient ? "update" : "ok";
+      if (status == "ok") return new ClientInfo { status = status };
+      string site = "http://" + c.Request.Host + "/mibera/download";
+      return new ClientInfo { status = status, latest = latest.ToString(), url = site,
+        installer = site + "/mibera-" + latest + ".bin", sha256 = Convert.ToHexStringLower(SHA256.HashData(Installer(latest))) };
     });
-    // The installer the update points at: a few bytes standing in for the real package, hashed as it is served.
-    app.MapGet("/mibera/download/{file}", (string file) => file == Installer ? Results.Bytes(InstallerBytes, "application/zip") : Results.NotFound());
+    // The installer is a placeholder file: the stand-in has no build to hand out, only bytes with a digest.
+    app.MapGet("/mibera/download", () => Results.Text("Mibera " + (_latestClient > _minClient ? _latestClient : _minClient), "text/plain"));
+    app.MapGet("/mibera/download/mibera-{v}.bin", (string v) => Results.Bytes(Installer(Version.Parse(v)), "application/octet-stream"));
     Map(app, "POST", A + "/profile", (c, b) => Game.ProfileOf(Who(c, b)));
     Map(app, "GET", A + "/season", (c, b) => Game.SeasonOf());
     Map(app, "POST", A + "/profile/season/ack", (c, b) => Game.Ack(Who(c, b)));
@@ -111,6 +111,8 @@ public static class Program {
         return Results.Text(error.ToString(Formatting.None), "application/json", statusCode: status?.Code ?? 400);
       }
     });
+
+  static byte[] Installer(Version v) => System.Text.Encoding.UTF8.GetBytes("mibera " + v + "\n");
 
   static string Arg(HttpContext c, string name) => (string)c.Request.RouteValues[name];
 

@@ -141,7 +141,7 @@ public class LobbyTests
     {
         using var server = ServerProc.Start("--min-client", "9.0");
         using var c = Lobby(server, "p4");
-        string sha = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("Mibera 9.0"))).ToLowerInvariant();
+        string sha = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("mibera 9.0\n"))).ToLowerInvariant();
         Assert.True(c.WaitFor("SHA-256 : " + sha, 10));
         // Queueing anyway: the server refuses (426) and the panel stays.
         c.Send("click Classée");
