@@ -1,46 +1,50 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
-using Newtonsoft.Json.Linq;
 
 namespace Mibera.Tests;
 
-// Runs the built stand-ins: the server, and the client in its host, spoken to through standard input and output.
+// The built server stand-in and host, run as a player would run them: each in its own process.
 static class Built
 {
-    public static readonly string Repo = Up(AppContext.BaseDirectory);
-    // The configuration this test was built in, so the stand-ins come from the same build.
-    static readonly string Config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/', '\\')));
+    static readonly DirectoryInfo Out = new(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
 
-    static string Up(string dir)
+    public static string Repo
     {
-        var d = new DirectoryInfo(dir);
-        while (!File.Exists(Path.Combine(d.FullName, "Program.slnx"))) d = d.Parent;
-        return d.FullName;
+        get
+        {
+            var dir = Out;
+            while (!File.Exists(Path.Combine(dir.FullName, "Program.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
     }
 
-    public static Process Run(string project, IEnumerable<string> args)
+    // Same configuration and framework as the tests themselves: bin/<Configuration>/<framework>.
+    public static string Dll(string project) =>
+        Path.Combine(Repo, "stubs", project, "bin", Out.Parent.Name, Out.Name, project + ".dll");
+
+    public static Process Run(string dll, string args, Action<string> line)
     {
-        var info = new ProcessStartInfo("dotnet")
+        var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {args}")
         {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-        };
-        info.ArgumentList.Add(Path.Combine(Repo, "stubs", project, "bin", Config, "net10.0", project + ".dll"));
-        foreach (string a in args) info.ArgumentList.Add(a);
-        var p = Process.Start(info);
-        p.ErrorDataReceived += (_, _) => { };
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8,
+        });
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) line(e.Data); };
+        p.ErrorDataReceived += (_, e) => { };
+        p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         return p;
     }
 
     public static void Stop(Process p)
     {
-        if (!p.HasExited && !p.WaitForExit(3000)) p.Kill(true);
+        if (!p.HasExited && !p.WaitForExit(5000)) p.Kill(true);
         p.Dispose();
     }
 }
@@ -57,79 +61,68 @@ sealed class ServerProc : IDisposable
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         var s = new ServerProc { Url = "http://127.0.0.1:" + port };
-        s._p = Built.Run("Server", new[] { port.ToString() }.Concat(flags));
-        // It says where it listens once it does.
-        s._p.StandardOutput.ReadLine();
-        return s;
+        s._p = Built.Run(Built.Dll("Server"), port + " " + string.Join(" ", flags), _ => { });
+        // Ready once it takes connections.
+        for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); return s; }
+            catch (SocketException) when (DateTime.UtcNow < until) { }
+        }
     }
 
-    public void Dispose() => Built.Stop(_p);
+    public void Dispose()
+    {
+        _p.Kill(true);
+        Built.Stop(_p);
+    }
 }
 
 sealed class ClientProc : IDisposable
 {
+    readonly BlockingCollection<string> _lines = new();
     Process _p;
-    readonly List<string> _lines = new();
-    int _read, _asked;
 
+    // Its own data folder, so the settings of one client never reach another.
     public static ClientProc Start(string serverUrl, params string[] flags)
     {
         var c = new ClientProc();
         string data = Directory.CreateTempSubdirectory().FullName;
-        c._p = Built.Run("Player", new[] { "-server", serverUrl + "/mibera", "-auth", serverUrl, "-profile", "t" + Guid.NewGuid().ToString("N")[..10],
-            "-data", data, "-lang", "en" }.Concat(flags));
-        c._p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (c._lines) { c._lines.Add(e.Data); Monitor.PulseAll(c._lines); } };
-        c._p.BeginOutputReadLine();
+        c._p = Built.Run(Built.Dll("Player"), $"-server {serverUrl}/mibera -auth {serverUrl} -data \"{data}\" " + string.Join(" ", flags), c._lines.Add);
         return c;
     }
 
     public void Send(string cmd)
     {
-        // Both answer with lines closed by a lone dot.
-        if (cmd == "screen" || cmd == "objects") Interlocked.Increment(ref _asked);
         _p.StandardInput.WriteLine(cmd);
         _p.StandardInput.Flush();
     }
 
-    // What the host printed since the last call, up to the end of the screen it is asked for; each line ends with \n.
-    public string Screen()
+    // What the host lists as shown, one line each, up to its closing ".".
+    public string Screen() => Ask("screen");
+
+    // The answer to a command that closes it with ".": screen, objects.
+    public string Ask(string cmd)
     {
-        Send("screen");
-        lock (_lines)
-        {
-            for (int end = _read, dots = 0; ; end++)
-            {
-                while (end >= _lines.Count)
-                    if (_p.HasExited || !Monitor.Wait(_lines, 20000)) return "";
-                if (_lines[end] == "." && ++dots == _asked)
-                {
-                    string text = string.Concat(_lines.Skip(_read).Take(end - _read).Select(l => l + "\n"));
-                    _read = end + 1;
-                    _asked = 0;
-                    return text;
-                }
-            }
-        }
+        while (_lines.TryTake(out _)) { }
+        Send(cmd);
+        var sb = new StringBuilder();
+        while (_lines.TryTake(out string line, 10000) && line != ".") sb.AppendLine(line);
+        return sb.ToString();
     }
 
     public bool WaitFor(string text, double seconds)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < until)
+        while (!_p.HasExited)
         {
             if (Screen().Contains(text)) return true;
-            Thread.Sleep(300);
+            if (DateTime.UtcNow > until) return false;
+            Thread.Sleep(250);
         }
         return false;
     }
 
-    // The English text of a key as the client shows it, cut before its first placeholder.
-    public static string T(string key)
-    {
-        var en = JObject.Parse(File.ReadAllText(Path.Combine(Built.Repo, "001_Mibera", "Resources", "Lang", "en.json")));
-        string s = (string)en[key] ?? key;
-        return s.Split('{')[0].Trim();
-    }
+    public bool Exited(double seconds) => _p.WaitForExit(TimeSpan.FromSeconds(seconds));
 
     public void Dispose()
     {

@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Match = Evolve.Sim.Match;
 using Evolve.Sim;
 using Mibera.Client;
+using Newtonsoft.Json.Linq;
 using Xunit;
-using static Mibera.Tests.ClientProc;
 
 namespace Mibera.Tests;
 
@@ -15,11 +16,24 @@ public class MatchTests
 {
     static readonly string Ready = "[" + T("ui.ready") + "]\n";
 
-    static ClientProc Lobby(ServerProc server, params string[] flags)
+    static readonly JObject En = JObject.Parse(File.ReadAllText(Path.Combine(Built.Repo, "001_Mibera", "Resources", "Lang", "en.json")));
+
+    // The English text of a key as the client shows it, cut before its first placeholder.
+    static string T(string key) => ((string)En[key] ?? key).Split('{')[0].Trim();
+
+    static ClientProc Start(ServerProc server, params string[] flags) =>
+        ClientProc.Start(server.Url, new[] { "-profile", "m" + Guid.NewGuid().ToString("N")[..8], "-lang", "en" }.Concat(flags).ToArray());
+
+    // A new player's lobby, once the rules, the season's news and the name it asks for are put by.
+    static ClientProc Lobby(ServerProc server)
     {
-        var c = ClientProc.Start(server.Url, flags);
+        var c = Start(server);
         Assert.True(c.WaitFor(T("lobby.training"), 60));
-        c.Send("click " + T("tuto.skip"));
+        foreach (string key in new[] { "tuto.skip", "season.ok", "name.later" })
+        {
+            Assert.True(c.WaitFor("[" + T(key) + "]", 10));
+            c.Send("click " + T(key));
+        }
         return c;
     }
 
@@ -50,8 +64,7 @@ public class MatchTests
 
     static List<(string Name, int X, int Y)> Units(ClientProc c)
     {
-        c.Send("objects");
-        return Lines(c.Screen()).Select(l => Regex.Match(l, @"^(\S+) (-?\d+) (-?\d+)$")).Where(m => m.Success)
+        return Lines(c.Ask("objects")).Select(l => Regex.Match(l, @"^(\S+) (-?\d+) (-?\d+)$")).Where(m => m.Success)
             .Select(m => (m.Groups[1].Value, int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value))).ToList();
     }
 
@@ -199,7 +212,7 @@ public class MatchTests
     public void AutoplayPlaysARankedMatchToThePodiumAndThePointsThenTheLobby()
     {
         using var server = ServerProc.Start("--planning", "1", "--fight", "1", "--bot-wait", "0");
-        using var c = ClientProc.Start(server.Url, "-autoplay", "-ranked");
+        using var c = Start(server, "-autoplay", "-ranked");
         Assert.True(c.WaitFor("[" + T("match.toLobby") + "]", 600));
         string end = c.Screen();
         Assert.Contains(T("match.place"), end);
@@ -212,7 +225,7 @@ public class MatchTests
     public void ATutorialMatchShowsTheGuidesSteps()
     {
         using var server = ServerProc.Start("--planning", "30", "--bot-wait", "0");
-        using var c = ClientProc.Start(server.Url, "-autoplay", "-tutorial");
+        using var c = Start(server, "-autoplay", "-tutorial");
         Assert.True(c.WaitFor(T("guide.welcome"), 60));
         c.Send("click " + T("guide.next"));
         Assert.True(c.WaitFor(T("guide.buy"), 10));
