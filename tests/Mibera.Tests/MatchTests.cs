@@ -14,9 +14,8 @@ namespace Mibera.Tests;
 // The match as a player meets it: the client in its host against the server stand-in.
 public class MatchTests
 {
-    static readonly string Ready = "[" + T("ui.ready") + "]\n";
-
     static readonly JObject En = JObject.Parse(File.ReadAllText(Path.Combine(Built.Repo, "001_Mibera", "Resources", "Lang", "en.json")));
+    static readonly string Ready = "[" + T("ui.ready") + "]\n";
 
     // The English text of a key as the client shows it, cut before its first placeholder.
     static string T(string key) => ((string)En[key] ?? key).Split('{')[0].Trim();
@@ -162,6 +161,12 @@ public class MatchTests
                     Assert.True(Until(() => Gold(c.Screen()) == gold - Match.XpCost, 5));
                     done.Add("xp");
                 }
+                else if (!done.Contains("reroll") && gold >= Match.RerollCost)
+                {
+                    c.Send("key D");
+                    Assert.True(Until(() => Gold(c.Screen()) == gold - Match.RerollCost, 5));
+                    done.Add("reroll");
+                }
                 else if (!done.Contains("branch") && round > 1 && gold >= 1)
                 {
                     // Copies of what was already bought, to make a 2★; otherwise a new shop.
@@ -173,12 +178,7 @@ public class MatchTests
                         bought[shop[i].Label] = bought.GetValueOrDefault(shop[i].Label) + 1;
                         done.Add("buy");
                     }
-                    else if (gold >= Match.RerollCost)
-                    {
-                        c.Send("key D");
-                        Assert.True(Until(() => Gold(c.Screen()) == gold - Match.RerollCost, 5));
-                        done.Add("reroll");
-                    }
+                    else if (gold >= Match.RerollCost) c.Send("key D");
                     else break;
                 }
                 else break;
