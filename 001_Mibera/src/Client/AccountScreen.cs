@@ -15,6 +15,8 @@ namespace Mibera.Client
         private GameApp _app;
         private RectTransform _root;
         private bool _busy;
+        // Compte les vues dessinées : un rechargement ne redessine que la vue qu'il a trouvée.
+        private int _views;
 
         public static AccountScreen Create(Transform parent, GameApp app)
         {
@@ -90,12 +92,13 @@ namespace Mibera.Client
         // pas, donc il resservirait à lier sur un compte qui l'a déjà — refus serveur, tracas.
         private async Task Refresh()
         {
+            int view = _views;
             // A failed reload keeps the view already drawn from the cache and shows no error.
             try { await Auth.ReloadUser(); }
             catch (Exception) { return; }
             // The screen is redrawn only if still open and no action is running. Redrawing during
             // an action would clear the box whose result is still awaited.
-            if (gameObject.activeSelf && !_busy) Main();
+            if (gameObject.activeSelf && !_busy && view == _views) Main();
         }
 
         public void Hide() { gameObject.SetActive(false); }
@@ -106,6 +109,7 @@ namespace Mibera.Client
         {
             // Only one view exists at a time. Every view starts by wiping the previous one.
             Ui.Clear(_root);
+            _views++;
             var dim = Ui.Rect(_root, "Voile", new Color(0.04f, 0.02f, 0.07f, 0.75f));
             Ui.Fill(dim.rectTransform);
             // The veil catches clicks, so nothing behind the box can be pressed while it is open.
