@@ -15,7 +15,8 @@ public class AccountTests
     static ClientProc Client(ServerProc server, params string[] flags)
     {
         var c = ClientProc.Start(server.Url, new[] { "-lang", "en" }.Concat(flags).ToArray());
-        Assert.True(c.WaitFor(T("lobby.training"), 30));
+        // The rules open on a new device once the sign-in has booted.
+        Assert.True(c.WaitFor(T("tuto.skip"), 30));
         c.Send("click " + T("tuto.skip"));
         return c;
     }
@@ -29,7 +30,7 @@ public class AccountTests
         c.Send("click " + T("match.forfeitYes"));
         Assert.True(c.WaitFor(T("match.toLobby"), 20));
         c.Send("click " + T("match.toLobby"));
-        Assert.True(c.WaitFor(T("lobby.record", "w", 0, "l", 1), 20));
+        Assert.True(c.WaitFor(Record(1), 20));
     }
 
     static string Record(int losses) => T("lobby.record", "w", 0, "l", losses);
@@ -40,11 +41,11 @@ public class AccountTests
         using var server = Server();
         string data = Directory.CreateTempSubdirectory().FullName;
         using (var offline = Client(server, "-noauth", "-data", data)) Play(offline);
-        using (var guest = Client(server, "-data", data))
+        using (var guest = ClientProc.Start(server.Url, "-lang", "en", "-data", data))
         {
+            Assert.True(guest.WaitFor(Record(1), 30));
             guest.Send("click " + T("account.title"));
             Assert.True(guest.WaitFor(T("account.guest"), 10));
-            Assert.Contains(Record(1), guest.Screen());
         }
         Assert.Contains("mibera.claimed", File.ReadAllText(Path.Combine(data, "playerprefs.json")));
         using var forced = Client(server, "-profile", "p1");
