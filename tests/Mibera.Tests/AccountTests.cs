@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -104,7 +105,7 @@ public class AccountTests
         second.Send("click " + T("account.title"));
         second.Send("click " + T("account.apple"));
         Assert.True(second.WaitFor(T("account.conflictTitle"), 15));
-        string[] screen = second.Screen().Split('\n');
+        string[] screen = second.Screen().Split('\n', StringSplitOptions.RemoveEmptyEntries);
         string summary = T("account.summary", "league", T("league.Bronze"), "points", 0, "games", 1, "heroes", 0);
         Assert.Equal(2, screen.Count(l => l == summary));
         string account = screen.Single(l => l.StartsWith(T("account.title") + " — ")).Split(" — ")[1];

@@ -19,7 +19,7 @@ public class FlagTests
         using var c = ClientProc.Start(server.Url, "-lang", "fr", "-podium", "2");
         var fr = JObject.Parse(File.ReadAllText(Path.Combine(Repo, "001_Mibera", "Resources", "Lang", "fr.json")));
         string[] best = { "brokk", "elinor", "braisou_base" };
-        Assert.True(SpinWait.SpinUntil(() => c.Send("objects").Split('\n').Select(l => l.Split(' ')[0]).SequenceEqual(best), 30000));
+        Assert.True(SpinWait.SpinUntil(() => c.Screen("objects").Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(' ')[0]).SequenceEqual(best), 30000));
         Assert.Contains((string)fr["lobby.training"], c.Screen());
     }
 
@@ -41,8 +41,9 @@ public class FlagTests
     {
         using var server = ServerProc.Start();
         string wav = Path.Combine(Directory.CreateTempSubdirectory().FullName, "son.wav");
-        using var c = ClientProc.Start(server.Url, "-recordaudio", wav, "-recordseconds", "1.5");
-        Assert.True(c.WaitFor("[Mibera] Audio enregistré", 30));
+        // Read once the client has quit: the file is then whole.
+        using (ClientProc.Start(server.Url, "-recordaudio", wav, "-recordseconds", "1.5"))
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(wav), 30000));
         byte[] b = File.ReadAllBytes(wav);
         Assert.Equal("RIFFWAVE", Encoding.ASCII.GetString(b, 0, 4) + Encoding.ASCII.GetString(b, 8, 4));
         double seconds = BitConverter.ToInt32(b, 40) / (2.0 * BitConverter.ToInt16(b, 22) * BitConverter.ToInt32(b, 24));

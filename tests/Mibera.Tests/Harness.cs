@@ -1,54 +1,62 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 
 namespace Mibera.Tests;
 
-// The built stand-in server and host, run as processes on a free loopback port.
+// The built server stand-in and host, run as a player would run them: each in its own process.
 static class Built
 {
-    public static readonly string Repo = Up(AppContext.BaseDirectory);
-    // Debug or Release, as this test project was built.
-    static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-    static readonly JObject En = JObject.Parse(File.ReadAllText(Path.Combine(Repo, "001_Mibera", "Resources", "Lang", "en.json")));
+    static readonly DirectoryInfo Out = new(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
 
-    static string Up(string dir) => File.Exists(Path.Combine(dir, "Program.slnx")) ? dir : Up(Path.GetDirectoryName(dir.TrimEnd('/', '\\')));
-
-    public static Process Run(string project, IEnumerable<string> args, Action<string> stdout, Action<string> stderr)
+    public static string Repo
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(Repo, "stubs", project, "bin", Config, "net10.0", project + ".dll"));
-        foreach (string a in args) info.ArgumentList.Add(a);
-        var p = Process.Start(info);
-        p.OutputDataReceived += (_, e) => { if (e.Data != null) stdout(e.Data); };
-        p.ErrorDataReceived += (_, e) => { if (e.Data != null) stderr(e.Data); };
+        get
+        {
+            var dir = Out;
+            while (!File.Exists(Path.Combine(dir.FullName, "Program.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+    }
+
+    // Same configuration and framework as the tests themselves: bin/<Configuration>/<framework>.
+    public static string Dll(string project) =>
+        Path.Combine(Repo, "stubs", project, "bin", Out.Parent.Name, Out.Name, project + ".dll");
+
+    public static Process Run(string dll, string args, Action<string> line)
+    {
+        var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {args}")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8,
+        });
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) line(e.Data); };
+        p.ErrorDataReceived += (_, e) => { };
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         return p;
     }
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
+    static readonly JObject En = JObject.Parse(File.ReadAllText(Path.Combine(Repo, "001_Mibera", "Resources", "Lang", "en.json")));
 
-    // A label as the client writes it with -lang en: its text, or the key when the file lacks it.
+    // A label as the client writes it with -lang en: its text, or the key while the file lacks it.
     public static string T(string key, params object[] pairs)
     {
         string s = (string)En[key] ?? key;
         for (int i = 0; i + 1 < pairs.Length; i += 2) s = s.Replace("{" + pairs[i] + "}", pairs[i + 1].ToString());
         return s;
+    }
+
+    public static void Stop(Process p)
+    {
+        if (!p.HasExited && !p.WaitForExit(5000)) p.Kill(true);
+        p.Dispose();
     }
 }
 
@@ -60,75 +68,78 @@ sealed class ServerProc : IDisposable
 
     public static ServerProc Start(params string[] flags)
     {
-        var s = new ServerProc();
-        int port = Built.FreePort();
-        s.Url = "http://127.0.0.1:" + port;
-        s._p = Built.Run("Server", new[] { port.ToString() }.Concat(flags), s._out.Enqueue, s._out.Enqueue);
-        for (int i = 0; i < 200 && !s.Output().Contains("game API on"); i++) Thread.Sleep(50);
-        return s;
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var s = new ServerProc { Url = "http://127.0.0.1:" + port };
+        s._p = Built.Run(Built.Dll("Server"), port + " " + string.Join(" ", flags), s._out.Enqueue);
+        // Ready once it takes connections.
+        for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); return s; }
+            catch (SocketException) when (DateTime.UtcNow < until) { }
+        }
     }
 
-    // What the server printed so far (the e-mail codes among it).
+    // What it printed so far: the e-mail codes are there.
     public string Output() => string.Join("\n", _out);
 
     public void Dispose()
     {
-        if (!_p.HasExited) _p.Kill(true);
-        _p.Dispose();
+        _p.Kill(true);
+        Built.Stop(_p);
     }
 }
 
 sealed class ClientProc : IDisposable
 {
-    readonly BlockingCollection<string> _out = new();
-    readonly ConcurrentQueue<string> _log = new();
+    readonly BlockingCollection<string> _lines = new();
     Process _p;
 
-    // Without a server url the client starts with no -server and -auth (the lab needs none). A -data
-    // among the flags wins over the fresh data folder given here.
+    // Its own data folder, so the settings of one client never reach another; a -data among the
+    // flags comes first and wins, for a device started again.
     public static ClientProc Start(string serverUrl, params string[] flags)
     {
         var c = new ClientProc();
-        var args = serverUrl == null ? new List<string>() : new List<string> { "-server", serverUrl + "/mibera", "-auth", serverUrl };
-        args.AddRange(flags);
-        args.AddRange(new[] { "-data", Directory.CreateTempSubdirectory().FullName });
-        c._p = Built.Run("Player", args, c._out.Add, c._log.Enqueue);
+        string data = Directory.CreateTempSubdirectory().FullName;
+        c._p = Built.Run(Built.Dll("Player"), $"-server {serverUrl}/mibera -auth {serverUrl} " + string.Join(" ", flags) + $" -data \"{data}\"", c._lines.Add);
         return c;
     }
 
-    // The host's answer: one line, or the lines of a listing up to its ".".
-    public string Send(string cmd)
+    public void Send(string cmd)
     {
-        if (_p.HasExited) return "";
         _p.StandardInput.WriteLine(cmd);
-        var lines = new List<string>();
-        while (cmd != "quit" && _out.TryTake(out string line, 10000))
-        {
-            if (line == ".") break;
-            lines.Add(line);
-            if (cmd != "screen" && cmd != "objects") break;
-        }
-        return string.Join("\n", lines);
+        _p.StandardInput.Flush();
     }
 
-    public string Screen() => Send("screen");
+    // What the host lists as shown (or, with "objects", the models), one line each, up to its closing ".".
+    public string Screen(string cmd = "screen")
+    {
+        while (_lines.TryTake(out _)) { }
+        Send(cmd);
+        var sb = new StringBuilder();
+        while (_lines.TryTake(out string line, 10000) && line != ".") sb.AppendLine(line);
+        return sb.ToString();
+    }
 
-    // True once the text is on the screen, or in what the client logged.
     public bool WaitFor(string text, double seconds)
     {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < end)
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!_p.HasExited)
         {
-            if (_log.Any(l => l.Contains(text)) || Screen().Contains(text)) return true;
-            Thread.Sleep(200);
+            if (Screen().Contains(text)) return true;
+            if (DateTime.UtcNow > until) return false;
+            Thread.Sleep(250);
         }
         return false;
     }
 
+    public bool Exited(double seconds) => _p.WaitForExit(TimeSpan.FromSeconds(seconds));
+
     public void Dispose()
     {
-        Send("quit");
-        if (!_p.WaitForExit(5000)) _p.Kill(true);
-        _p.Dispose();
+        if (!_p.HasExited) Send("quit");
+        Built.Stop(_p);
     }
 }

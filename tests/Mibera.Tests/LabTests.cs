@@ -53,12 +53,18 @@ public class BenchTests
 {
     static string Dir() => Directory.CreateTempSubdirectory().FullName;
 
+    static void Bench(double seconds, params string[] flags)
+    {
+        using var server = ServerProc.Start();
+        using var lab = ClientProc.Start(server.Url, new[] { "-lab" }.Concat(flags).ToArray());
+        Assert.True(lab.Exited(seconds));
+    }
+
     [Fact]
     public void TheLocomotionBenchWalksEachModelAskedForAndWritesItsMeasures()
     {
         string dir = Dir();
-        using var lab = ClientProc.Start(null, "-lab", "-locobench", dir, "-only", "brokk,grik", "-strip");
-        Assert.True(lab.WaitFor("[Mibera] Banc de locomotion", 60));
+        Bench(60, "-locobench", dir, "-only", "brokk,grik", "-strip");
         var rows = File.ReadAllLines(Path.Combine(dir, "locobench.csv")).Skip(1).Select(r => r.Split(',')).ToList();
         Assert.Equal(new[] { "brokk", "grik" }, rows.Select(r => r[0]));
         Assert.All(rows, r => Assert.Equal("move", r[5]));
@@ -70,8 +76,7 @@ public class BenchTests
     public void TheSkillsReviewShootsEachAbilityAskedFor()
     {
         string dir = Dir();
-        using var lab = ClientProc.Start(null, "-lab", "-skills", dir, "-only", "brokk,aube");
-        Assert.True(lab.WaitFor("[Mibera] Banc des compétences", 60));
+        Bench(60, "-skills", dir, "-only", "brokk,aube");
         Assert.Equal(new[] { "aube_0.png", "aube_1.png", "aube_2.png", "aube_3.png", "brokk_0.png", "brokk_1.png", "brokk_2.png", "brokk_3.png" },
             Directory.GetFiles(dir).Select(Path.GetFileName).Order());
     }
@@ -80,8 +85,7 @@ public class BenchTests
     public void TheAnimationQaWatchesRandomFightsAndReportsOverThem()
     {
         string dir = Dir();
-        using var lab = ClientProc.Start(null, "-lab", "-animqa", dir, "-battles", "2");
-        Assert.True(lab.WaitFor("[Mibera] Recette animation", 120));
+        Bench(120, "-animqa", dir, "-battles", "2");
         var report = JObject.Parse(File.ReadAllText(Path.Combine(dir, "animqa.json")));
         Assert.Equal(2, (int)report["combats"]);
         Assert.True((float)report["secondes_en_mouvement"] > 0f);
