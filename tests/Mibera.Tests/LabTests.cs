@@ -44,6 +44,11 @@ public class LabTests
         Engine.Frame();
         Assert.True(Shows($"{Loc.T("quality")} : {Loc.T(Quality.Key(Quality.Next(before)))}"));
         Quality.Apply(before);
+        string lang = Loc.Code;
+        Engine.Key(KeyCode.L);
+        Engine.Frame();
+        Assert.Equal(Loc.Codes[(Array.IndexOf(Loc.Codes, lang) + 1) % Loc.Codes.Length], Loc.Code);
+        Loc.Init(lang);
         Assert.DoesNotContain("Exception", log.ToString());
     }
 }
