@@ -99,7 +99,7 @@ public class LobbyTests
         }
         c.Send("click Super !");
         c.Send("click Collection");
-        Assert.True(c.WaitFor("[ignar]", 10));
+        Assert.True(c.WaitFor("[Ignar]", 10));
         string shown = c.Screen().Replace("\r", "");
         string rich = Regex.Match(shown, @"\[(\w+)\]\nNiveau 1\n([2-9]|\d\d+)/2 cartes").Groups[1].Value;
         string poor = Regex.Match(shown, @"\[(\w+)\]\nNiveau 1\n0/2 cartes").Groups[1].Value;
