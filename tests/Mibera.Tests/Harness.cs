@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 
 namespace Mibera.Tests;
 
@@ -42,6 +43,16 @@ static class Built
         return p;
     }
 
+    static readonly JObject En = JObject.Parse(File.ReadAllText(Path.Combine(Repo, "001_Mibera", "Resources", "Lang", "en.json")));
+
+    // A label as the client writes it with -lang en: its text, or the key while the file lacks it.
+    public static string T(string key, params object[] pairs)
+    {
+        string s = (string)En[key] ?? key;
+        for (int i = 0; i + 1 < pairs.Length; i += 2) s = s.Replace("{" + pairs[i] + "}", pairs[i + 1].ToString());
+        return s;
+    }
+
     public static void Stop(Process p)
     {
         if (!p.HasExited && !p.WaitForExit(5000)) p.Kill(true);
@@ -52,6 +63,7 @@ static class Built
 sealed class ServerProc : IDisposable
 {
     public string Url;
+    readonly ConcurrentQueue<string> _out = new();
     Process _p;
 
     public static ServerProc Start(params string[] flags)
@@ -61,7 +73,7 @@ sealed class ServerProc : IDisposable
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         var s = new ServerProc { Url = "http://127.0.0.1:" + port };
-        s._p = Built.Run(Built.Dll("Server"), port + " " + string.Join(" ", flags), _ => { });
+        s._p = Built.Run(Built.Dll("Server"), port + " " + string.Join(" ", flags), s._out.Enqueue);
         // Ready once it takes connections.
         for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
         {
@@ -69,6 +81,9 @@ sealed class ServerProc : IDisposable
             catch (SocketException) when (DateTime.UtcNow < until) { }
         }
     }
+
+    // What it printed so far: the e-mail codes are there.
+    public string Output() => string.Join("\n", _out);
 
     public void Dispose()
     {
@@ -82,12 +97,13 @@ sealed class ClientProc : IDisposable
     readonly BlockingCollection<string> _lines = new();
     Process _p;
 
-    // Its own data folder, so the settings of one client never reach another.
+    // Its own data folder, so the settings of one client never reach another; a -data among the
+    // flags comes first and wins, for a device started again.
     public static ClientProc Start(string serverUrl, params string[] flags)
     {
         var c = new ClientProc();
         string data = Directory.CreateTempSubdirectory().FullName;
-        c._p = Built.Run(Built.Dll("Player"), $"-server {serverUrl}/mibera -auth {serverUrl} -data \"{data}\" " + string.Join(" ", flags), c._lines.Add);
+        c._p = Built.Run(Built.Dll("Player"), $"-server {serverUrl}/mibera -auth {serverUrl} " + string.Join(" ", flags) + $" -data \"{data}\"", c._lines.Add);
         return c;
     }
 
@@ -97,11 +113,8 @@ sealed class ClientProc : IDisposable
         _p.StandardInput.Flush();
     }
 
-    // What the host lists as shown, one line each, up to its closing ".".
-    public string Screen() => Ask("screen");
-
-    // The answer to a command that closes it with ".": screen, objects.
-    public string Ask(string cmd)
+    // What the host lists as shown (or, with "objects", the models), one line each, up to its closing ".".
+    public string Screen(string cmd = "screen")
     {
         while (_lines.TryTake(out _)) { }
         Send(cmd);

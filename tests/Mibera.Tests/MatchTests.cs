@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Match = Evolve.Sim.Match;
 using Evolve.Sim;
 using Mibera.Client;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Mibera.Tests;
@@ -14,11 +12,10 @@ namespace Mibera.Tests;
 // The match as a player meets it: the client in its host against the server stand-in.
 public class MatchTests
 {
-    static readonly JObject En = JObject.Parse(File.ReadAllText(Path.Combine(Built.Repo, "001_Mibera", "Resources", "Lang", "en.json")));
     static readonly string Ready = "[" + T("ui.ready") + "]\n";
 
-    // The English text of a key as the client shows it, cut before its first placeholder.
-    static string T(string key) => ((string)En[key] ?? key).Split('{')[0].Trim();
+    // A label cut before its first placeholder, to be found whatever fills it.
+    static string T(string key) => Built.T(key).Split('{')[0].Trim();
 
     static ClientProc Start(ServerProc server, params string[] flags) =>
         ClientProc.Start(server.Url, new[] { "-profile", "m" + Guid.NewGuid().ToString("N")[..8], "-lang", "en" }.Concat(flags).ToArray());
@@ -63,7 +60,7 @@ public class MatchTests
 
     static List<(string Name, int X, int Y)> Units(ClientProc c)
     {
-        return Lines(c.Ask("objects")).Select(l => Regex.Match(l, @"^(\S+) (-?\d+) (-?\d+)$")).Where(m => m.Success)
+        return Lines(c.Screen("objects")).Select(l => Regex.Match(l, @"^(\S+) (-?\d+) (-?\d+)$")).Where(m => m.Success)
             .Select(m => (m.Groups[1].Value, int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value))).ToList();
     }
 
