@@ -12,7 +12,6 @@ namespace Mibera.Tests;
 // The match as a player meets it: the client in its host against the server stand-in.
 public class MatchTests
 {
-    static readonly string Ready = "[" + T("ui.ready") + "]\n";
 
     // A label cut before its first placeholder, to be found whatever fills it.
     static string T(string key) => Built.T(key).Split('{')[0].Trim();
@@ -33,7 +32,10 @@ public class MatchTests
         return c;
     }
 
-    static string[] Lines(string screen) => screen.Split('\n');
+    static string[] Lines(string screen) => screen.Replace("\r", "").Split('\n');
+
+    // The ready button can be pressed: the planning of a round is up.
+    static bool Planning(ClientProc c, double seconds) => Until(() => Lines(c.Screen()).Contains("[" + T("ui.ready") + "]"), seconds);
 
     // The first choice offered under a panel's title, or null when the panel is not up.
     static string Option(string screen, string title)
@@ -101,7 +103,7 @@ public class MatchTests
         c.Send("click " + T("ui.cancel"));
         Assert.True(c.WaitFor("[" + T("lobby.training") + "]", 10));
         c.Send("click " + T("lobby.training"));
-        Assert.True(c.WaitFor(Ready, 30));
+        Assert.True(Planning(c, 30));
         Assert.Contains("[" + T("ui.rerollShort"), c.Screen());
     }
 
@@ -116,7 +118,7 @@ public class MatchTests
         var bought = new Dictionary<string, int>();
         for (int round = 1; round <= 10 && done.Count < jobs.Length; round++)
         {
-            Assert.True(c.WaitFor(Ready, 120));
+            Assert.True(Planning(c, 120));
             if (round == 1)
             {
                 int had = Units(c).Count;
@@ -195,14 +197,14 @@ public class MatchTests
         using var server = ServerProc.Start("--planning", "60", "--bot-wait", "0");
         using var c = Lobby(server);
         c.Send("click " + T("lobby.training"));
-        Assert.True(c.WaitFor(Ready, 30));
+        Assert.True(Planning(c, 30));
         c.Send("key Space");
         Assert.True(c.WaitFor(T("ui.fight"), 15));
         // Damage pops over the units: numbers alone on their line.
-        Assert.True(Until(() => Regex.IsMatch(c.Screen(), @"\n\d+!?\n"), 30));
+        Assert.True(Until(() => Regex.IsMatch(c.Screen(), @"\n\d+!?\r?\n"), 30));
         string[] outcomes = { T("match.victory"), T("match.defeat"), T("match.draw") };
         Assert.True(Until(() => outcomes.Any(c.Screen().Contains), 60));
-        Assert.True(c.WaitFor(Ready, 30));
+        Assert.True(Planning(c, 30));
     }
 
     [Fact]
@@ -234,7 +236,7 @@ public class MatchTests
         using var server = ServerProc.Start("--planning", "60", "--bot-wait", "0");
         using var c = Lobby(server);
         c.Send("click " + T("lobby.training"));
-        Assert.True(c.WaitFor(Ready, 30));
+        Assert.True(Planning(c, 30));
         c.Send("key Escape");
         Assert.True(c.WaitFor(T("match.forfeitAsk"), 5));
         c.Send("click " + T("match.forfeitYes"));
