@@ -23,13 +23,17 @@ public class MatchTests
     static ClientProc Lobby(ServerProc server)
     {
         var c = Start(server);
-        Assert.True(c.WaitFor(T("lobby.training"), 60));
-        foreach (string key in new[] { "tuto.skip", "season.ok", "name.later" })
+        try
         {
-            Assert.True(c.WaitFor("[" + T(key) + "]", 10));
-            c.Send("click " + T(key));
+            Assert.True(c.WaitFor(T("lobby.training"), 60));
+            foreach (string key in new[] { "tuto.skip", "season.ok", "name.later" })
+            {
+                Assert.True(c.WaitFor("[" + T(key) + "]", 10));
+                c.Send("click " + T(key));
+            }
+            return c;
         }
-        return c;
+        catch { c.Dispose(); throw; }
     }
 
     static string[] Lines(string screen) => screen.Replace("\r", "").Split('\n');
