@@ -32,7 +32,7 @@ public static class Game {
   // A season with news to tell, as a live one has.
   public static readonly SeasonDef Season = new() { Id = "s1", Number = 1, Rule = SeasonRules.Featured, Featured = { "elinor", "gunda", "zula" } };
   public static readonly Matchmaker Queue = new();
-  public static readonly Random Rnd = new();
+  public static Random Rnd = new();
   static readonly Dictionary<string, Profile> Profiles = new();
   static readonly Dictionary<string, string> Names = new();   // PlayerNames.Key -> profile id
   static readonly Dictionary<string, Ticket> Tickets = new();

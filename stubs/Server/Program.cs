@@ -30,7 +30,7 @@ public static class Program {
 
   public static int Main(string[] args) {
     if (args.Length == 0 || !int.TryParse(args[0], out int port)) {
-      Console.Error.WriteLine("usage: Server PORT [--planning S] [--fight S] [--unlock S] [--bot-wait S] [--min-client V] [--latest-client V]");
+      Console.Error.WriteLine("usage: Server PORT [--planning S] [--fight S] [--unlock S] [--bot-wait S] [--min-client V] [--latest-client V] [--seed N]");
       return 2;
     }
     for (int i = 1; i + 1 < args.Length; i += 2) {
@@ -43,6 +43,7 @@ public static class Program {
         case "--bot-wait": Game.Queue.BotAfterMs = ms; break;
         case "--min-client": _minClient = Version.Parse(v); break;
         case "--latest-client": _latestClient = Version.Parse(v); break;
+        case "--seed": Game.Rnd = new Random(int.Parse(v)); break;
         default: Console.Error.WriteLine("unknown setting " + args[i]); return 2;
       }
     }

@@ -16,6 +16,9 @@ public class MatchTests
     // A label cut before its first placeholder, to be found whatever fills it.
     static string T(string key) => Built.T(key).Split('{')[0].Trim();
 
+    // A whole label as a pattern, its placeholders matching whatever fills them.
+    static string Shown(string key) => Regex.Replace(Regex.Escape(Built.T(key)), @"\\\{\w+}", ".+");
+
     static ClientProc Start(ServerProc server, params string[] flags) =>
         ClientProc.Start(server.Url, new[] { "-profile", "m" + Guid.NewGuid().ToString("N")[..8], "-lang", "en" }.Concat(flags).ToArray());
 
@@ -45,7 +48,7 @@ public class MatchTests
     static string Option(string screen, string title)
     {
         var lines = Lines(screen);
-        int i = Array.FindIndex(lines, l => l.StartsWith(T(title)));
+        int i = Array.FindIndex(lines, l => Regex.IsMatch(l, "^" + Shown(title) + "$"));
         return i < 0 ? null : lines.Skip(i + 1).First(l => l.StartsWith("[")).Trim('[', ']');
     }
 
@@ -114,7 +117,8 @@ public class MatchTests
     [Fact]
     public void PlanningBuysMovesSellsRerollsLevelsEquipsAndTakesTheChoicesOffered()
     {
-        using var server = ServerProc.Start("--planning", "90", "--bot-wait", "0");
+        // A seeded match deals the same shops each run, so the choices come on the same rounds.
+        using var server = ServerProc.Start("--planning", "90", "--bot-wait", "0", "--seed", "1");
         using var c = Lobby(server);
         c.Send("click " + T("lobby.training"));
         string[] jobs = { "augment", "board", "branch", "buy", "carousel", "equip", "reroll", "xp" };
@@ -219,7 +223,7 @@ public class MatchTests
         Assert.True(c.WaitFor("[" + T("match.toLobby") + "]", 600));
         string end = c.Screen();
         Assert.Contains(T("match.place"), end);
-        Assert.Contains(T("match.points"), end);
+        Assert.Matches(Shown("match.points"), end);
         c.Send("click " + T("match.toLobby"));
         Assert.True(c.WaitFor(T("lobby.training"), 10));
     }
