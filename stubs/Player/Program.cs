@@ -1,4 +1,4 @@
-// The host's part for the client: opens the scene, runs the frames, feeds input read on standard input.
+// Stand-in for the host: opens the client's scene, runs the frames, feeds input read on standard input.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;

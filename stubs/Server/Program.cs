@@ -66,15 +66,14 @@ public static class Program {
   static void GameRoutes(WebApplication app) {
     const string A = "/mibera/api";
     Map(app, "GET", A + "/client", (c, b) => {
-      var latest = _latestClient > _minClient ? _latestClient : _minClient;
       string status = ClientOf(c) < _minClient ? "required" : ClientOf(c) < _latestClient ? "update" : "ok";
       if (status == "ok") return new ClientInfo { status = status };
       string site = "http://" + c.Request.Host + "/mibera/download";
-      return new ClientInfo { status = status, latest = latest.ToString(), url = site,
-        installer = site + "/mibera-" + latest + ".bin", sha256 = Convert.ToHexStringLower(SHA256.HashData(Installer(latest))) };
+      return new ClientInfo { status = status, latest = Latest.ToString(), url = site,
+        installer = site + "/mibera-" + Latest + ".bin", sha256 = Convert.ToHexStringLower(SHA256.HashData(Installer(Latest))) };
     });
     // The installer is a placeholder file: the stand-in has no build to hand out, only bytes with a digest.
-    app.MapGet("/mibera/download", () => Results.Text("Mibera " + (_latestClient > _minClient ? _latestClient : _minClient), "text/plain"));
+    app.MapGet("/mibera/download", () => Results.Text("Mibera " + Latest, "text/plain"));
     app.MapGet("/mibera/download/mibera-{v}.bin", (string v) => Results.Bytes(Installer(Version.Parse(v)), "application/octet-stream"));
     Map(app, "POST", A + "/profile", (c, b) => Game.ProfileOf(Who(c, b)));
     Map(app, "GET", A + "/season", (c, b) => Game.SeasonOf());
@@ -113,6 +112,7 @@ public static class Program {
       }
     });
 
+  static Version Latest => _latestClient > _minClient ? _latestClient : _minClient;
   static byte[] Installer(Version v) => System.Text.Encoding.UTF8.GetBytes("mibera " + v + "\n");
 
   static string Arg(HttpContext c, string name) => (string)c.Request.RouteValues[name];

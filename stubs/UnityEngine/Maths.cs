@@ -296,25 +296,11 @@ namespace UnityEngine {
   }
 
   public sealed class AnimationCurve {
-    readonly Keyframe[] _keys;
-    public AnimationCurve(params Keyframe[] keys) { _keys = keys.OrderBy(k => k.time).ToArray(); }
+    // Inert: the curves only shape particles and trails, which nothing draws.
+    public AnimationCurve(params Keyframe[] keys) { }
 
     public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
       new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-    // Cubic Hermite between the two keys around t; flat outside the keys.
-    public float Evaluate(float time) {
-      if (_keys.Length == 0) return 0;
-      if (time <= _keys[0].time) return _keys[0].value;
-      for (int i = 1; i < _keys.Length; i++) {
-        Keyframe a = _keys[i - 1], b = _keys[i];
-        if (time > b.time) continue;
-        float dt = b.time - a.time, t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-        return (2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * dt * a.outTangent
-          + (-2 * t3 + 3 * t2) * b.value + (t3 - t2) * dt * b.inTangent;
-      }
-      return _keys[^1].value;
-    }
   }
 
   public struct GradientColorKey {

@@ -71,7 +71,7 @@ namespace UnityEngine.Networking {
       } catch (OperationCanceledException) {
         (responseCode, result, error) = (0, Result.ConnectionError, "Request timeout");
       } catch (HttpRequestException e) {
-        (responseCode, result, error) = (0, Result.ConnectionError, "Cannot connect to destination host: " + e.Message);
+        (responseCode, result, error) = (0, Result.ConnectionError, "no connection: " + e.Message);
       }
     }
 

@@ -28,7 +28,7 @@ namespace UnityEngine {
     public static T FindAnyObjectByType<T>() where T : Object => (T)Runtime.Find(typeof(T));
 
     public static T Instantiate<T>(T original, Transform parent) where T : Object {
-      if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
+      if (original is null) throw new ArgumentException("Instantiate: no original to copy");
       GameObject src = original as GameObject ?? ((Component)(Object)original).gameObject;
       GameObject copy = Runtime.Clone(src, parent);
       return original is GameObject ? (T)(Object)copy : (T)(Object)copy.GetComponent(original.GetType());

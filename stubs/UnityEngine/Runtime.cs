@@ -189,7 +189,7 @@ namespace UnityEngine {
 
     internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator e) {
       if (!owner.gameObject.activeInHierarchy) {
-        Debug.LogError($"Coroutine couldn't be started because the game object '{owner.name}' is inactive!");
+        Debug.LogError($"StartCoroutine on inactive object {owner.name}: not started");
         return null;
       }
       var c = new Coroutine(owner, e);

@@ -165,9 +165,7 @@ namespace UnityEngine {
       if (t == typeof(TextAsset)) return new TextAsset(System.IO.File.ReadAllText(file)) { name = name };
       var g = new GameObject(name, true);
       foreach (string line in System.IO.File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0)) {
-        Type c = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(line)).FirstOrDefault(x => x != null)
-          ?? AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
-            .FirstOrDefault(x => x.Name == line && typeof(Component).IsAssignableFrom(x));
+        Type c = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(line)).FirstOrDefault(x => x != null);
         if (c == null) Debug.LogWarning($"{file}: no component type {line}");
         else g.AddComponent(c);
       }

@@ -9,7 +9,6 @@ namespace UnityEngine.StandIn {
   public static class Engine {
     public static string ResourcesRoot { get => Resources.root; set => Resources.root = value; }
     public static string DataFolder { get => PlayerPrefs.folder; set => PlayerPrefs.folder = value; }
-    public static bool Ended => Runtime.quit;
 
     // Clears every object, clock, input and setting, then builds scene 0; SceneManager.LoadScene(i) builds scenes[i].
     public static void Start(params Action[] scenes) {

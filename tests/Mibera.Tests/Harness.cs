@@ -88,7 +88,7 @@ sealed class ServerProc : IDisposable
     public void Dispose()
     {
         _p.Kill(true);
-        Built.Stop(_p);
+        _p.Dispose();
     }
 }
 

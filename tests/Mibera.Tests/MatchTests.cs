@@ -12,7 +12,6 @@ namespace Mibera.Tests;
 // The match as a player meets it: the client in its host against the server stand-in.
 public class MatchTests
 {
-
     // A label cut before its first placeholder, to be found whatever fills it.
     static string T(string key) => Built.T(key).Split('{')[0].Trim();
 

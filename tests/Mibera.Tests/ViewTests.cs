@@ -20,9 +20,7 @@ public class ViewTests
     {
         // The frame loop logs what a behaviour throws instead of throwing it.
         Console.SetError(_log);
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Program.slnx"))) dir = dir.Parent;
-        Engine.ResourcesRoot = Path.Combine(dir.FullName, "001_Mibera", "Resources");
+        Engine.ResourcesRoot = Path.Combine(Built.Repo, "001_Mibera", "Resources");
         Engine.DataFolder = Directory.CreateTempSubdirectory().FullName;
     }
 

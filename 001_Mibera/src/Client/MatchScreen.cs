@@ -291,11 +291,11 @@ namespace Mibera.Client {
       // The card's own pieces are rebuilt; the button's label and its background stay.
       for (int i = card.Rect.childCount - 1; i >= 0; i--)
         if (card.Rect.GetChild(i) != card.Text.transform) Destroy(card.Rect.GetChild(i).gameObject);
-      card.Interactable = id != null && gold >= Catalog.Get(id).Cost;
+      CreatureDef def = id == null ? null : Catalog.Get(id);
+      card.Interactable = def != null && gold >= def.Cost;
       card.Text.text = id == null ? "" : Loc.Name(id);
-      card.Image.color = id == null ? new Color(1, 1, 1, .05f) : Color.Lerp(Ui.PlumLight, Ui.CostColor(Catalog.Get(id).Cost), .35f);
-      if (id == null) return;
-      CreatureDef def = Catalog.Get(id);
+      card.Image.color = def == null ? new Color(1, 1, 1, .05f) : Color.Lerp(Ui.PlumLight, Ui.CostColor(def.Cost), .35f);
+      if (def == null) return;
       Image face = Ui.Rect(card.Rect, "Portrait", Color.white, Ui.Portrait(id));
       Ui.At(face.rectTransform, new Vector2(.5f, 1), new Vector2(.5f, 1), new Vector2(0, -6), new Vector2(140, 140));
       face.preserveAspect = true;
