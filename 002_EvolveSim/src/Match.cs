@@ -321,7 +321,7 @@ public sealed class Match
         return Players[p.Opponent].LastCombatBoard;
     }
 
-    private static List<BoardEntry> Snapshot(Player p)
+    public static List<BoardEntry> Snapshot(Player p)
     {
         var board = new List<BoardEntry>();
         for (int k = 0; k < p.Board.Length; k++)

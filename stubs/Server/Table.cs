@@ -229,10 +229,7 @@ public sealed class Table {
     var o = M.Players[p.Opponent];
     var os = Seats[p.Opponent];
     // A live opponent shows its board as it stands; a ghost, the snapshot it fights with.
-    var board = p.OpponentIsGhost ? o.LastCombatBoard : o.Board.Where(u => u != null).Select(u => new BoardEntry {
-        UnitId = u.Id, CreatureId = u.CreatureId, Stars = u.Stars, Branch = u.Branch, Awakened = u.Awakened, Items = u.Items.ToList(),
-        Col = o.BoardIndexOf(u) % Arena.Cols, Row = o.BoardIndexOf(u) / Arena.Cols,
-      }).ToList();
+    var board = p.OpponentIsGhost ? o.LastCombatBoard : Match.Snapshot(o);
     return new OpponentDto {
       seat = o.Index, hp = Math.Max(0, o.Hp), gold = o.Gold, level = o.Level, streak = o.Streak, points = os.Points,
       league = os.League, name = os.Name, ghost = p.OpponentIsGhost, board = Entries(board),
