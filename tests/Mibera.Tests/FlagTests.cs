@@ -28,11 +28,12 @@ public class FlagTests
     {
         using var server = ServerProc.Start();
         string dir = Directory.CreateTempSubdirectory().FullName;
-        using var c = ClientProc.Start(server.Url, "-lang", "en", "-tour", "-capture", dir, "-every", "1.5");
+        // A locale that writes decimals with a comma still reads "0.5" as half a second.
+        using var c = ClientProc.StartUnder("fr_FR.UTF-8", server.Url, "-lang", "en", "-tour", "-capture", dir, "-every", "0.5");
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(dir, "jeu_000.png")), 60000));
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(dir, "jeu_004.png")), 6000));
         Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(dir, "tour_5_apres.png")), 60000));
-        var files = Directory.GetFiles(dir).Select(Path.GetFileName).ToList();
-        Assert.Contains("tour_2_collection.png", files);
-        Assert.True(files.Count(f => f.StartsWith("jeu_")) >= 3);
+        Assert.Contains("tour_2_collection.png", Directory.GetFiles(dir).Select(Path.GetFileName));
         Assert.Contains(T("lobby.training"), File.ReadAllText(Path.Combine(dir, "tour_1_accueil.png")));
     }
 

@@ -29,13 +29,15 @@ static class Built
     public static string Dll(string project) =>
         Path.Combine(Repo, "stubs", project, "bin", Out.Parent.Name, Out.Name, project + ".dll");
 
-    public static Process Run(string dll, string args, Action<string> line)
+    public static Process Run(string dll, string args, Action<string> line, string locale = null)
     {
-        var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {args}")
+        var start = new ProcessStartInfo("dotnet", $"\"{dll}\" {args}")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8,
-        });
+        };
+        if (locale != null) start.Environment["LC_ALL"] = locale;
+        var p = Process.Start(start);
         p.OutputDataReceived += (_, e) => { if (e.Data != null) line(e.Data); };
         p.ErrorDataReceived += (_, e) => { };
         p.BeginOutputReadLine();
@@ -99,11 +101,14 @@ sealed class ClientProc : IDisposable
 
     // Its own data folder, so the settings of one client never reach another; a -data among the
     // flags comes first and wins, for a device started again.
-    public static ClientProc Start(string serverUrl, params string[] flags)
+    public static ClientProc Start(string serverUrl, params string[] flags) => StartUnder(null, serverUrl, flags);
+
+    // As on a device whose locale is the one given (LC_ALL), for the number formats.
+    public static ClientProc StartUnder(string locale, string serverUrl, params string[] flags)
     {
         var c = new ClientProc();
         string data = Directory.CreateTempSubdirectory().FullName;
-        c._p = Built.Run(Built.Dll("Player"), $"-server {serverUrl}/mibera -auth {serverUrl} " + string.Join(" ", flags) + $" -data \"{data}\"", c._lines.Add);
+        c._p = Built.Run(Built.Dll("Player"), $"-server {serverUrl}/mibera -auth {serverUrl} " + string.Join(" ", flags) + $" -data \"{data}\"", c._lines.Add, locale);
         return c;
     }
 

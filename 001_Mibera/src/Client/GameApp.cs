@@ -77,9 +77,8 @@ namespace Mibera.Client {
 
       if (Has("-tour")) StartCoroutine(Tour());
       if (int.TryParse(Arg("-podium"), out int p)) DemoPodium(p);
-      // Here -every is parsed with the current culture, so a decimal point may fail on some
-      // locales and fall back to 4 seconds.
-      if (Arg("-capture") is string dir) StartCoroutine(Shots(dir, float.TryParse(Arg("-every"), out float ev) ? ev : 4f));
+      if (Arg("-capture") is string dir) StartCoroutine(Shots(dir, float.TryParse(Arg("-every"),
+        NumberStyles.Float, CultureInfo.InvariantCulture, out float ev) ? ev : 4f));
     }
 
     /// <summary>Proof for the end screen: the finish floats over the 3D board.</summary>
