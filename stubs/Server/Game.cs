@@ -30,7 +30,7 @@ public sealed class Ticket {
 
 public static class Game {
   // A season with news to tell, as a live one has.
-  public static readonly SeasonDef Season = new() { Id = "s1", Number = 1, Rule = SeasonRules.Featured, Featured = { "elinor", "gunda", "zula" } };
+  public static SeasonDef Season = new() { Id = "s1", Number = 1, Rule = SeasonRules.Featured, Featured = { "elinor", "gunda", "zula" } };
   public static readonly Matchmaker Queue = new();
   public static Random Rnd = new();
   static readonly Dictionary<string, Profile> Profiles = new();
@@ -236,6 +236,10 @@ public static class Game {
   }
 
   public static void Tick() {
+    // The next season begins as the running one ends, as long; tables keep the season they began with.
+    if (DateTime.UtcNow >= Season.EndUtc)
+      Season = new SeasonDef { Id = "s" + (Season.Number + 1), Number = Season.Number + 1, Rule = Season.Rule, Featured = Season.Featured,
+        StartUtc = Season.EndUtc, EndUtc = Season.EndUtc + (Season.EndUtc - Season.StartUtc) };
     foreach (var pair in Queue.Tick(Program.Now))
       Start("ranked", pair.Second == null ? new[] { Tickets[pair.First.Id] } : new[] { Tickets[pair.First.Id], Tickets[pair.Second.Id] });
     Table.TickAll();

@@ -30,7 +30,7 @@ public static class Program {
 
   public static int Main(string[] args) {
     if (args.Length == 0 || !int.TryParse(args[0], out int port)) {
-      Console.Error.WriteLine("usage: Server PORT [--planning S] [--fight S] [--unlock S] [--bot-wait S] [--min-client V] [--latest-client V] [--seed N]");
+      Console.Error.WriteLine("usage: Server PORT [--planning S] [--fight S] [--unlock S] [--bot-wait S] [--min-client V] [--latest-client V] [--seed N] [--season S]");
       return 2;
     }
     for (int i = 1; i + 1 < args.Length; i += 2) {
@@ -44,6 +44,7 @@ public static class Program {
         case "--min-client": _minClient = Version.Parse(v); break;
         case "--latest-client": _latestClient = Version.Parse(v); break;
         case "--seed": Game.Rnd = new Random(int.Parse(v)); break;
+        case "--season": Game.Season.StartUtc = DateTime.UtcNow; Game.Season.EndUtc = Game.Season.StartUtc.AddMilliseconds(ms); break;
         default: Console.Error.WriteLine("unknown setting " + args[i]); return 2;
       }
     }

@@ -33,14 +33,14 @@ public class LobbyTests
         c.Send("click Plus tard");
     }
 
-    // A training match forfeited at once over the wire: last place, which wins a chest (mostly Wood).
-    static async Task WinAChest(ServerProc server, string profile, bool unlock = false)
+    // A training (or ranked) match forfeited at once over the wire: last place, which wins a chest (mostly Wood).
+    static async Task WinAChest(ServerProc server, string profile, bool unlock = false, string mode = "training")
     {
         using var http = new HttpClient { BaseAddress = new Uri(server.Url + "/mibera/api/") };
         http.DefaultRequestHeaders.Add("X-Mibera-Client", "mibera/1.0");
         async Task<JObject> Call(string path, object body = null) => JObject.Parse(await (await (body == null ? http.GetAsync(path)
             : http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")))).Content.ReadAsStringAsync());
-        var ticket = (string)(await Call("queue", new { id = profile, mode = "training" }))["ticketId"];
+        var ticket = (string)(await Call("queue", new { id = profile, mode }))["ticketId"];
         string token;
         while ((token = (string)(await Call("queue/" + ticket))["token"]) == null) await Task.Delay(200);
         Assert.Single((await Call($"match/{token}/forfeit", new { }))["state"]["chests"]["won"]);
@@ -78,6 +78,28 @@ public class LobbyTests
             Assert.True(c.WaitFor("Zoe_42", 10));
             Assert.DoesNotContain("Saison 1", c.Screen());
         }
+    }
+
+    [Fact]
+    public async Task TheSeasonPlayedEndsWithItsReportBeforeTheNextSeasonsNews()
+    {
+        using var server = ServerProc.Start("--season", "20", "--bot-wait", "0");
+        await WinAChest(server, "p7", mode: "ranked");
+        using (var http = new HttpClient())
+            while ((int)JObject.Parse(await http.GetStringAsync(server.Url + "/mibera/api/season"))["number"] < 2) await Task.Delay(500);
+        using var c = Lobby(server, "p7");
+        c.Send("click Passer");
+        Assert.True(c.WaitFor("La saison 1 est finie. Meilleur rang : Bronze.", 10));
+        string news = c.Screen();
+        Assert.Contains("Saison 2", news);
+        Assert.Contains("Points : 0 → 0 (Bronze).", news);
+        // Bronze earns no reward chest: the one slot taken holds the match's own.
+        Assert.DoesNotContain("Récompense", news);
+        c.Send("click Compris");
+        Assert.True(c.WaitFor("[Plus tard]", 10));
+        c.Send("click Plus tard");
+        Assert.True(c.WaitFor("[Déverrouiller]", 10));
+        Assert.DoesNotContain("La saison 1 est finie", c.Screen());
     }
 
     [Fact]
