@@ -588,14 +588,14 @@ namespace Evolve.Sim
             Deal(u, t, amount, DamageKind.Physical);
 
             int dealt = Math.Max(0, before - Math.Max(0, t.Hp) - t.Shield);
-            if (u.LifestealPct > 0 && dealt > 0) Heal(u, u, dealt * u.LifestealPct / 100);
+            if (u.LifestealPct > 0 && dealt > 0 && u.Alive) Heal(u, u, dealt * u.LifestealPct / 100);
             // The attacker gains 10 mana per landed hit even if the target was killed.
             GainMana(u, 10 + u.ManaOnHit);
 
             u.AttackCount++;
-            if (u.RagePct > 0 && u.RageStacks < 10)
+            if (u.RagePct > 0)
             {
-                u.RageStacks++;
+                if (u.RageStacks < 10) u.RageStacks++;
                 // Each hit adds 5 %, up to 10 stacks (50 %). The buff keeps the larger of the
                 // current and stacked value, and every hit resets the 10 s timer.
                 u.AsBuffPct = Math.Max(u.AsBuffPct, u.RagePct * u.RageStacks);
