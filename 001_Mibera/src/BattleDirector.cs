@@ -384,11 +384,16 @@ namespace Mibera
             return true;
         }
 
+        // Real time at which the running slow-motion ends.
+        float _slowMoUntil;
+
         System.Collections.IEnumerator SlowMo()
         {
+            // The last units of both sides can die on the same tick: a second slow-motion would
+            // take the slowed scale for the one to restore, so only the first runs.
+            if (Time.unscaledTime < _slowMoUntil) yield break;
+            _slowMoUntil = Time.unscaledTime + 0.45f;
             float before = Time.timeScale;
-            // Restores the scale seen at the start, so overlapping slow-motions can leave the
-            // slowed value in place.
             Time.timeScale = before * 0.35f;
             // Real-time wait, otherwise the slowed timescale would stretch the pause itself.
             yield return new WaitForSecondsRealtime(0.45f);

@@ -154,7 +154,7 @@ namespace Mibera
             {
                 var camPos = new Vector3(0f, 0f, mid) - fwd * dist;
                 float plan0 = ViewY(camPos, rot, new Vector3(0f, 0f,   MatchNear), tan);
-                float plan3 = ViewY(camPos, rot, new Vector3(0f, MaxShakeAngle, MatchFar), tan);
+                float plan3 = ViewY(camPos, rot, new Vector3(0f, 0f, MatchFar), tan);
                 // The ratio of the current to the wanted screen span rescales the distance.
                 // Clamping to 0.7–1.4 per step limits overshoot.
                 dist *= Mathf.Clamp((plan3 - plan0) / (MatchFarY - MatchNearY), 0.7f, 1.4f);

@@ -36,9 +36,9 @@ namespace Mibera
             if (_i == null) return;
             int n = Count(8 + 14 * power);
             dir.y = 0f;
-            // Only the horizontal direction is used. Anything shorter than about 0.03 falls back
-            // to world forward so normalizing never divides by nearly zero.
-            dir = dir.sqrMagnitude > 0.001f ? dir.normalized : Vector3.forward;
+            // Only the horizontal direction is used. Anything shorter than about 0.03, such as
+            // straight up, gives no lean, so normalizing never divides by nearly zero.
+            dir = dir.sqrMagnitude > 0.001f ? dir.normalized : Vector3.zero;
             for (int i = 0; i < n; i++)
             {
                 // The spray leans along dir and is always given some upward bias before it is
@@ -179,7 +179,8 @@ namespace Mibera
             var c = new Color(1, 1, 1, 0.004f);
             foreach (var ps in new[] { _i._sparks, _i._glow, _i._ring, _i._dust, _i._debris, _i._crack,
                 _i._heal, _i._embers, _i._shards, _i._leaf, _i._petal, _i._coin, _i._shard,
-                _i._hexWall, _i._hexGround, _i._runeGround, _i._ringV, _i._sparksBig })
+                _i._hexWall, _i._hexGround, _i._runeGround, _i._ringV, _i._sparksBig,
+                _i._glowS, _i._ringS, _i._sparksS, _i._embersS, _i._pillar })
                 Emit(ps, at, Vector3.zero, 0.01f, c, 0.05f);
             // This warms the projectile path the same way and leaves one projectile in the pool
             // once its short flight ends.

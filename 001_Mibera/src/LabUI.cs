@@ -66,7 +66,8 @@ namespace Mibera
             // zone sûre : pas sous l’encoche, la barre d’états ni les coins
             // arrondis. Tout le HUD vit dedans.
             var safe = Rect("ZoneSure", Canvas.transform);
-            // The safe area is applied only once, so it is not recomputed when the phone rotates.
+            // Applied again by Update when the phone rotates.
+            _safe = safe;
             ApplySafeArea(safe);
 
             // le titre et le compteur vont dans les coins, le conseil sous le
@@ -113,11 +114,12 @@ namespace Mibera
             _camLabel = Button(buttons, font, CycleCamera);
             _qualityLabel = Button(buttons, font, CycleQuality);
 
-            // Build subscribes to Loc.Changed and nothing here unsubscribes, so the static event
-            // keeps this instance alive and calls Refresh for as long as it exists.
+            // The static event would keep this instance alive: OnDestroy unsubscribes.
             Loc.Changed += Refresh;
             Refresh();
         }
+
+        void OnDestroy() => Loc.Changed -= Refresh;
 
         /// <summary>Affiche une annonce agrandie au centre.</summary>
         public void ShowBanner(string key)
@@ -153,6 +155,7 @@ namespace Mibera
         /// does nothing harmful.
         /// </summary>
         bool _portrait;
+        RectTransform _safe;
 
         /// <summary>Portrait : échelles plus amples pour tenir une main.</summary>
         static void FitScaler(CanvasScaler s)
@@ -171,6 +174,7 @@ namespace Mibera
             {
                 _portrait = portrait;
                 FitScaler(Canvas.GetComponent<CanvasScaler>());
+                ApplySafeArea(_safe);
             }
             // touches de confort de lab
             if (Input.GetKeyDown(KeyCode.R)) Replay();
@@ -242,8 +246,9 @@ namespace Mibera
 
         void CycleCamera()
         {
-            Rig.CurrentMode = Rig.CurrentMode == CameraRig.Mode.Board
-                ? CameraRig.Mode.Hero : CameraRig.Mode.Board;
+            if (Rig != null)
+                Rig.CurrentMode = Rig.CurrentMode == CameraRig.Mode.Board
+                    ? CameraRig.Mode.Hero : CameraRig.Mode.Board;
             Refresh();
         }
 

@@ -151,9 +151,9 @@ namespace Mibera
             var ta = Resources.Load<TextAsset>(path);
             if (ta == null) return;
             var text = ta.text.TrimStart();
-            // Text is detected by pattern rather than parsed: an "entries" array means the table
-            // schema, anything else is read as a flat object.
-            if (text.StartsWith("{\"entries\"") || text.StartsWith("{\n\"entries\"") || text.Contains("\"entries\":[")) // Locales en schéma tableau
+            // Text is detected by pattern rather than parsed: an "entries" array, however spaced
+            // or indented, means the table schema, anything else is read as a flat object.
+            if (System.Text.RegularExpressions.Regex.IsMatch(text, "\"entries\"\\s*:\\s*\\[")) // Locales en schéma tableau
             {
                 var t = JsonUtility.FromJson<Table>(text);
                 if (t?.entries != null)

@@ -171,6 +171,7 @@ namespace Mibera
 				Destroy(unit.gameObject);
 				yield return null;
 			}
+			Destroy(dummy.gameObject);
 			File.WriteAllText(Path.Combine(folder, "locobench.csv"), report.ToString());
 			File.WriteAllText(Path.Combine(folder, "pieds.csv"), trace.ToString());
 			Debug.Log($"[Mibera] Banc de locomotion : {Path.Combine(folder, "locobench.csv")}");
@@ -197,9 +198,13 @@ namespace Mibera
 				// The opponent is always a different creature from the caster.
 				var foe = Spawn(parent, id == "grik" ? "tordin" : "grik", 1, foePos);
 				var ally = Spawn(parent, "tordin", 0, allyPos);
-				// Opponent and ally are still spawned when the caster has no model; they are not
-				// destroyed on this path.
-				if (caster == null) continue;
+				// Opponent and ally are still spawned when the caster has no model, so they go at once.
+				if (caster == null)
+				{
+					foreach (var u in new[] { foe, ally })
+						if (u != null) Destroy(u.gameObject);
+					continue;
+				}
 				var ability = def.Base.Ability;
 				var dst = ability.Target == TargetRule.Self ? null : ability.Target == TargetRule.LowestHpAlly ? ally : foe;
 				caster.Foe = foe.transform;

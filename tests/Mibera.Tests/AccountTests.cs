@@ -104,6 +104,8 @@ public class AccountTests
         Play(second);
         second.Send("click " + T("account.title"));
         second.Send("click " + T("account.apple"));
+        // Closed (the box's unlabelled button) while the browser is open: the conflict still comes up.
+        second.Send("click");
         Assert.True(second.WaitFor(T("account.conflictTitle"), 15));
         string[] screen = second.Screen().Split('\n', StringSplitOptions.RemoveEmptyEntries);
         string summary = T("account.summary", "league", T("league.Bronze"), "points", 0, "games", 1, "heroes", 0);

@@ -108,6 +108,16 @@ public class MatchTests
         Assert.True(c.WaitFor("[" + T("ui.cancel") + "]", 10));
         c.Send("click " + T("ui.cancel"));
         Assert.True(c.WaitFor("[" + T("lobby.training") + "]", 10));
+        // Cancelled before the queue has answered: the ticket goes all the same, so another
+        // player's ranked search finds nobody to meet.
+        c.Send("click " + T("lobby.ranked"));
+        c.Send("click " + T("ui.cancel"));
+        Assert.True(c.WaitFor("[" + T("lobby.training") + "]", 10));
+        using (var other = Lobby(server))
+        {
+            other.Send("click " + T("lobby.ranked"));
+            Assert.False(Planning(other, 6));
+        }
         c.Send("click " + T("lobby.training"));
         Assert.True(Planning(c, 30));
         Assert.Contains("[" + T("ui.rerollShort"), c.Screen());

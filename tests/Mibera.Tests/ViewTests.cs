@@ -86,6 +86,82 @@ public class ViewTests
     }
 
     [Fact]
+    public void TheLastOfBothSidesDyingOnOneTickSlowsTheFightOnceAndGivesItsSpeedBack()
+    {
+        BattleDirector director = null;
+        Engine.Start(() =>
+        {
+            var (canvas, cam) = Screen();
+            director = new GameObject("Combat").AddComponent<BattleDirector>();
+            director.Hud = Hud.Create(canvas, cam);
+        });
+        Time.timeScale = 1f;
+        var replay = new Replay();
+        replay.Units.Add(new ReplayUnit { Id = 1, Team = 0, CreatureId = "brokk", Stars = 1, MaxHp = 500 });
+        replay.Units.Add(new ReplayUnit { Id = 2, Team = 1, CreatureId = "grik", Stars = 1, MaxHp = 500 });
+        replay.Frames.Add(new[] { 0, Hex.Index(3, 4), 500, 0, 0, 1, Hex.Index(3, 3), 500, 0, 0, 1 });
+        replay.Frames.Add(new[] { 2, -1, 0, 0, 0, 0, -1, 0, 0, 0, 0 });
+        replay.Events.Add(new CombatEvent { Tick = 1, Type = CombatEventType.Death, Src = 2, Dst = 1 });
+        replay.Events.Add(new CombatEvent { Tick = 1, Type = CombatEventType.Death, Src = 1, Dst = 2 });
+        director.Load(replay, -1, 0, false);
+        float slowest = 1f;
+        for (int i = 0; i < 90; i++)
+        {
+            Engine.Frame(1 / 30f);
+            slowest = Math.Min(slowest, Time.timeScale);
+        }
+        Assert.Equal(0.35f, slowest, 3);
+        Assert.Equal(1f, Time.timeScale);
+    }
+
+    [Fact]
+    public void TheMatchFramingPutsTheNearAndFarGroundLinesAtTheirScreenHeights()
+    {
+        CameraRig rig = null;
+        Engine.Start(() => rig = CameraRig.Create(new GameObject("Jeu").transform));
+        rig.CurrentMode = CameraRig.Mode.Match;
+        rig.Snap();
+        float near = rig.Cam.WorldToScreenPoint(new Vector3(0f, 0f, rig.MatchNear)).y / UnityEngine.Screen.height;
+        float far = rig.Cam.WorldToScreenPoint(new Vector3(0f, 0f, rig.MatchFar)).y / UnityEngine.Screen.height;
+        Assert.Equal(rig.MatchNearY, near, 0.005f);
+        Assert.Equal(rig.MatchFarY, far, 0.005f);
+    }
+
+    [Fact]
+    public void ATableLocaleFileLoadsHoweverLaidOutAndChineseBreaksAtTheSpaceThatOverflows()
+    {
+        // A copy of the resources with a pretty-printed table file, Windows line endings.
+        string root = Directory.CreateTempSubdirectory().FullName;
+        foreach (string f in Directory.GetFiles(Engine.ResourcesRoot, "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(root, Path.GetRelativePath(Engine.ResourcesRoot, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+        File.WriteAllText(Path.Combine(root, "Locales", "de.json"), "{\r\n  \"entries\": [\r\n    { \"k\": \"title\", \"v\": \"Labor\" }\r\n  ]\r\n}\r\n");
+        Engine.ResourcesRoot = root;
+        UnityEngine.UI.Text label = null;
+        try
+        {
+            Loc.Init("de");
+            Assert.Equal("Labor", Loc.T("title"));
+
+            Engine.Start(() =>
+            {
+                Loc.Init("zh");
+                var (canvas, _) = Screen();
+                label = Ui.Label(Ui.Node(canvas.transform, "Cadre"), "aaaa bbbb cccc", 20, Color.white);
+                // The stand-in font reports no glyph, so a Latin letter is taken as 11 wide.
+                label.font = new Font();
+                Ui.At(label.rectTransform, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(105, 100));
+            });
+            Engine.Frame();
+            Assert.Equal("aaaa bbbb\ncccc", label.text);
+        }
+        finally { Loc.Init("en"); }
+    }
+
+    [Fact]
     public void AProjectileFollowsItsMovingTargetAndEnds()
     {
         Transform target = null;

@@ -239,7 +239,9 @@ namespace Mibera.Client
             if (previousToken != null)
             {
                 var claim = await Api.Claim(null, previousToken);
-                if (claim.result == "Conflict") { Conflict(claim, null, previousToken); return; }
+                // The screen comes back if it was closed while the browser was open: only this
+                // choice keeps the guest session of before.
+                if (claim.result == "Conflict") { gameObject.SetActive(true); transform.SetAsLastSibling(); Conflict(claim, null, previousToken); return; }
             }
             var now = Auth.User;
             if (now != null) { PlayerPrefs.SetString("mibera.claimed", now.Id); PlayerPrefs.Save(); } // le serveur a unifié : rien à retenter

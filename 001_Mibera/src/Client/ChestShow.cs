@@ -232,7 +232,7 @@ namespace Mibera.Client
             for (int i = 0; i < 4; i++)
                 Fx.Heal(spot + Vector3.up * (0.4f + i * 0.35f), Color.Lerp(color, Color.white, 0.4f));
             StartCoroutine(Flash(0.5f));
-            InnerGlow(chest.transform, spot + Vector3.up * size * 0.42f, size, color);
+            var glow = InnerGlow(chest.transform, spot + Vector3.up * size * 0.42f, size, color);
 
             k = 0f;
             while (k < 1f)
@@ -309,6 +309,8 @@ namespace Mibera.Client
 
             Destroy(ok.Rect.gameObject);
             Destroy(sum.gameObject);
+            // The glow's quads have material instances of their own.
+            foreach (var r in glow.transform.GetComponentsInChildren<MeshRenderer>(true)) Destroy(r.sharedMaterial);
             Destroy(chest);
             _root.gameObject.SetActive(false);
         }

@@ -94,9 +94,9 @@ namespace Mibera.Client
                     }
                     else
                     {
-                        // 라틴 글자면 단어 머리까지 물러서 끊고, 아니면 이 글자 앞에서 끊는다
+                        // 라틴 글자면 단어 머리까지 물러서 끊고, 공백이나 그 밖의 글자면 이 글자 앞에서 끊는다
                         int cut = sb.Length;
-                        while (cut > 0 && sb[cut - 1] < 0x2E80 && sb[cut - 1] != ' ' && sb[cut - 1] != '\n' && c < 0x2E80) cut--;
+                        while (cut > 0 && sb[cut - 1] < 0x2E80 && sb[cut - 1] != ' ' && sb[cut - 1] != '\n' && c < 0x2E80 && c != ' ') cut--;
                         if (cut > 0 && cut < sb.Length && c < 0x2E80)
                         {
                             sb.Insert(cut, '\n');

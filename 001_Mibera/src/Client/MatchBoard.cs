@@ -90,6 +90,10 @@ namespace Mibera.Client
             }
             // A hidden board must not keep a unit lifted, so the drag ends where the unit is.
             if (!on) EndDrag(snapBack: false);
+            // A replaced body whose Morph stops with the board would stay under it, frozen.
+            if (!on)
+                foreach (var v in GetComponentsInChildren<UnitView>(true))
+                    if (!_views.ContainsValue(v)) UnityEngine.Object.Destroy(v.gameObject);
         }
 
         // Called with every state while we are in preparation. A unit that is

@@ -44,6 +44,8 @@ public sealed class Podium : MonoBehaviour
     private int _place;
     private readonly System.Collections.Generic.List<UnitView> _heroes = new();
     private float _t;
+    // Meshes and materials made for this studio alone, released with it.
+    private readonly System.Collections.Generic.List<Object> _made = new();
 
     public static Podium Show(RectTransform slot, System.Collections.Generic.IList<UnitDto> best, int place)
     {
@@ -81,6 +83,7 @@ public sealed class Podium : MonoBehaviour
         glow.SetColor("_BaseColor", new Color(face.r, face.g, face.b, 0.35f));
         glow.SetFloat("_Intensity", 1f);
         halo.GetComponent<MeshRenderer>().sharedMaterial = glow;
+        _made.Add(glow);
 
         // Fewer than three entries simply leave fewer plinths; an empty list gives only the
         // studio, the halo and the camera.
@@ -108,9 +111,9 @@ public sealed class Podium : MonoBehaviour
             // Facing the camera, the side slots turned a little off it.
             const float FaceCamera = 180f;
             const float SpinOff = 24f;
-            // The left slot turns +24 degrees and the right slot -24, so both side heroes angle
+            // The left slot turns -24 degrees and the right slot +24, so both side heroes angle
             // toward the centre.
-            var yaw = FaceCamera + (i == 1 ? SpinOff : i == 2 ? -SpinOff : 0f);
+            var yaw = FaceCamera + (i == 1 ? -SpinOff : i == 2 ? SpinOff : 0f);
             // Spawned 3.2 m above the stand; Arrive hides the hero and then drops it onto its
             // plinth.
             view.Place(stand + Vector3.up * 3.2f, yaw);
@@ -225,6 +228,7 @@ public sealed class Podium : MonoBehaviour
         // Detaching the target first keeps the camera from rendering into a released texture.
         if (_cam != null) { _cam.targetTexture = null; }
         if (_rt != null) { _rt.Release(); Destroy(_rt); }
+        foreach (var o in _made) { Destroy(o); }
     }
 
     private GameObject Solid(string name, Mesh mesh, Shader shader, Color color, Color rim)
@@ -238,6 +242,8 @@ public sealed class Podium : MonoBehaviour
         mat.SetColor("_RimColor", rim);
         mat.SetFloat("_RimStrength", 0.55f);
         mr.sharedMaterial = mat;
+        _made.Add(mesh);
+        _made.Add(mat);
         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
         mr.receiveShadows = true;
         return go;

@@ -102,7 +102,7 @@ public sealed class SearchScreen : MonoBehaviour
         _hint.text = "";
         _time.text = Loc.T("ui.searchTime", "n", 0);
         _shown = 0;
-        foreach (var s in _slots) { s.color = new Color(1, 1, 1, 0.06f); }
+        foreach (var s in _slots) { s.color = new Color(1, 1, 1, 0.06f); s.transform.localScale = Vector3.one; }
         foreach (var f in _faces) { f.enabled = false; }
         // The player's own seat is lit at once, shown as 1 of 6 until the server reports a size.
         Fill(1, 6);
@@ -110,9 +110,15 @@ public sealed class SearchScreen : MonoBehaviour
         try
         {
             var ticket = await Api.Queue(mode);
+            // Polling starts only once a ticket exists. Cancel before then finds _ticket null and
+            // makes no server call, so the ticket is cancelled here once it comes.
+            if (!gameObject.activeSelf)
+            {
+                try { await Api.CancelQueue(ticket.ticketId); }
+                catch (Exception) { /* whatever the server kept, the client relaxes */ }
+                return;
+            }
             _ticket = ticket.ticketId;
-            // Polling starts only once a ticket exists; Cancel before then finds _ticket null and
-            // makes no server call.
             _poll = StartCoroutine(Poll());
         }
         catch (ApiException e) when (e.Status == 426)
