@@ -35,6 +35,8 @@ namespace Mibera
         float _clock;
         int _nextEvent, _nextFrame;
         bool _ended;
+        // Real time at which the running slow-motion ends.
+        float _slowMoUntil;
 
         public IEnumerable<UnitView> Units => _units.Values;
 
@@ -383,9 +385,6 @@ namespace Mibera
                 if (!ReferenceEquals(b, dead) && b.Team == dead.Team && b.Alive) return false;
             return true;
         }
-
-        // Real time at which the running slow-motion ends.
-        float _slowMoUntil;
 
         System.Collections.IEnumerator SlowMo()
         {

@@ -130,7 +130,8 @@ public class ViewTests
     [Fact]
     public void ATableLocaleFileLoadsHoweverLaidOutAndChineseBreaksAtTheSpaceThatOverflows()
     {
-        // A copy of the resources with a pretty-printed table file, Windows line endings.
+        // A copy of the resources (the stand-in keeps what it loads, missing files too) with a
+        // pretty-printed table file, Windows line endings.
         string root = Directory.CreateTempSubdirectory().FullName;
         foreach (string f in Directory.GetFiles(Engine.ResourcesRoot, "*", SearchOption.AllDirectories))
         {
