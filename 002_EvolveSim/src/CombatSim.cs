@@ -131,7 +131,7 @@ namespace Evolve.Sim
             }
             // A featured creature gets +10 % Hp and Ad on top of any patch, before items add their
             // flat stats.
-            if (season.Rule == "featured" && season.Featured.Contains(def.Id))
+            if (season.Rule == SeasonRules.Featured && season.Featured.Contains(def.Id))
             {
                 u.MaxHp = u.MaxHp * 110 / 100;
                 u.Ad = u.Ad * 110 / 100;

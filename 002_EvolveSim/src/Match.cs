@@ -43,8 +43,8 @@ public sealed class Match
 
         foreach (var p in Players)
         {
-            if (Season.Rule == "fortune") p.InterestCap++;
-            if (Season.Rule == "crest_month" && Season.RuleOrigin != Origin.Wild)
+            if (Season.Rule == SeasonRules.Fortune) p.InterestCap++;
+            if (Season.Rule == SeasonRules.CrestOfTheMonth && Season.RuleOrigin != Origin.Wild)
                 p.Bonus.ExtraOrigin[(int)Season.RuleOrigin]++;
         }
         foreach (var p in Players)
@@ -105,7 +105,7 @@ public sealed class Match
     public static bool IsCarouselRound(int round) => round > 3 && RoundInStage(round) == 1;
     public static bool IsAugmentRound(int round) => round > 3 && RoundInStage(round) == 2 && Stage(round) <= 4;
     public bool HasCarousel(int round) => IsCarouselRound(round)
-        || Season.Rule == "generous_market" && Stage(round) == 4 && RoundInStage(round) == 4;
+        || Season.Rule == SeasonRules.GenerousMarket && Stage(round) == 4 && RoundInStage(round) == 4;
 
     // ---- Or passif [RIOT] ----
 
@@ -524,7 +524,7 @@ public sealed class Match
     {
         // Relief reduces the first damaging hit in each stage by 2 and is used up for that stage
         // even when the reduction ends at 0.
-        if (Season.Rule != "relief" || damage <= 0 || p.ReliefStage == stage) return damage;
+        if (Season.Rule != SeasonRules.Relief || damage <= 0 || p.ReliefStage == stage) return damage;
         p.ReliefStage = stage;
         return Math.Max(0, damage - 2);
     }
@@ -532,7 +532,7 @@ public sealed class Match
     private void Loot(Fight fight, bool won, int stage)
     {
         var p = Players[fight.A];
-        int drops = 1 + (won && stage >= 2 ? 1 : 0) + (Season.Rule == "royal_forge" ? 1 : 0);
+        int drops = 1 + (won && stage >= 2 ? 1 : 0) + (Season.Rule == SeasonRules.RoyalForge ? 1 : 0);
         for (int k = 0; k < drops; k++)
         {
             int item = _rng.Next(6);
