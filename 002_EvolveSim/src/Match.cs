@@ -249,7 +249,7 @@ public sealed class Match
             int cost = Math.Max(1, Math.Min(5, stage - 1 + _rng.Next(2))); // stade 2 : 1–2 ; stade 3 : 2–3 ; stade 4 : 3–4
             var id = Pool.DrawCost(cost, _rng) ?? Pool.DrawCost(1, _rng);
             if (id == null) break;
-            slots.Add(new CarouselSlot { CreatureId = id, Item = _rng.Next(6) });
+            slots.Add(new CarouselSlot { CreatureId = id, Item = _rng.Next(Items.ComponentCount) });
         }
         return slots;
     }
@@ -535,7 +535,7 @@ public sealed class Match
         int drops = 1 + (won && stage >= 2 ? 1 : 0) + (Season.Rule == SeasonRules.RoyalForge ? 1 : 0);
         for (int k = 0; k < drops; k++)
         {
-            int item = _rng.Next(6);
+            int item = _rng.Next(Items.ComponentCount);
             fight.LootItems.Add(item);
             p.ItemBench.Add(item);
         }
@@ -635,7 +635,7 @@ public sealed class Match
         p.GoldPerRound += def.GoldPerRound;
         p.InterestCap += def.InterestCap;
         if (def.Xp > 0) AddXp(p, def.Xp);
-        for (int k = 0; k < def.Components; k++) p.ItemBench.Add(_rng.Next(6));
+        for (int k = 0; k < def.Components; k++) p.ItemBench.Add(_rng.Next(Items.ComponentCount));
         p.Bonus.Hp += def.Hp;
         p.Bonus.DamagePct += def.DamagePct;
         p.Bonus.Spell += def.Spell;
@@ -666,7 +666,7 @@ public sealed class Match
         if (comp && compSlot >= 0) u.Items[compSlot] = Items.Combine(u.Items[compSlot], item);
         else
         {
-            if (u.Items.Count >= 3) return ActionError.ItemsFull;
+            if (u.Items.Count >= Items.MaxPerUnit) return ActionError.ItemsFull;
             u.Items.Add(item);
         }
         p.ItemBench.RemoveAt(itemIndex);
@@ -893,7 +893,7 @@ public sealed class Match
         foreach (var old in new[] { x, y })
         {
             foreach (int item in old.Items)
-                if (keep.Items.Count < 3) keep.Items.Add(item);
+                if (keep.Items.Count < Items.MaxPerUnit) keep.Items.Add(item);
                 else p.ItemBench.Add(item);
             old.Items.Clear();
         }

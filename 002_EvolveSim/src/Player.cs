@@ -18,10 +18,10 @@ public sealed class BoardEntry
 public sealed class Player
 {
     public int Index;
-    public int Hp = 100;
+    public int Hp = Match.StartHp;
     public int Gold;
     public int Xp;
-    public int Level = 1;
+    public int Level = Match.StartLevel;
     public int Streak;
     public bool Alive = true;
     public bool WonLast;
@@ -30,12 +30,12 @@ public sealed class Player
     /// </summary>
     public int Placement;         // 0 = en jeu
 
-    public readonly Unit?[] Bench = new Unit?[9];
+    public readonly Unit?[] Bench = new Unit?[Match.BenchSize];
     /// <summary>
     /// Flat array of 28 slots for the 7 by 4 grid.
     /// </summary>
-    public readonly Unit?[] Board = new Unit?[4 * 7];   // grille 7×4
-    public readonly string?[] Shop = new string?[5];
+    public readonly Unit?[] Board = new Unit?[Arena.Rows * Arena.Cols];   // grille 7×4
+    public readonly string?[] Shop = new string?[Match.ShopSize];
 
     /// <summary>Photo du plateau au dernier duel.</summary>
     public List<BoardEntry> LastCombatBoard = new();
@@ -54,7 +54,7 @@ public sealed class Player
     public int Opponent = -1;
     public int LastOpponent = -1;
     public readonly TeamBonus Bonus = new();
-    public int InterestCap = 5;
+    public int InterestCap = Match.MaxInterest;
 
     public int BoardCount => Count(Board);
     public int BenchCount => Count(Bench);

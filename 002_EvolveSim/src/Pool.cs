@@ -10,7 +10,7 @@ public sealed class Pool
     /// <summary>
     /// Copies proportionnelles au nombre de joueurs (2 à 10) ; héros hors saison absents.
     /// </summary>
-    public Pool(int players = 6, SeasonDef? season = null)
+    public Pool(int players = Match.DefaultPlayers, SeasonDef? season = null)
     {
         // Without a season the base definition is used, where every hero is active.
         season ??= SeasonDef.Base;
