@@ -51,15 +51,15 @@ namespace Evolve.Sim
         /// The board has 56 cells, seven per row. `_prev` and `_queue` share this size for the path
         /// search.
         /// </summary>
-        private readonly CU[] _grid = new CU[56];
+        private readonly CU[] _grid = new CU[Hex.CellCount];
         private readonly int[,] _originCount = new int[2, 7];
         private readonly int[,] _roleCount = new int[2, 7];
         /// <summary>
         /// This holds up to six hex neighbours, filled by Hex.Neighbors and reused by every caller.
         /// </summary>
         private readonly int[] _nb = new int[6];
-        private readonly int[] _prev = new int[56];
-        private readonly int[] _queue = new int[56];
+        private readonly int[] _prev = new int[Hex.CellCount];
+        private readonly int[] _queue = new int[Hex.CellCount];
 
         /// <summary>
         /// This is the 64-bit FNV offset basis that Mix starts from.
@@ -970,7 +970,7 @@ namespace Evolve.Sim
             foreach (var e in _units)
             {
                 if (!e.Alive || e.Team == team) continue;
-                int line = e.Cell / 7;
+                int line = e.Cell / Hex.Cols;
                 if (Math.Abs(line - front) > 1) continue;
                 Deal(source, e, 160, DamageKind.Magic);
                 if (e.Alive) ApplyBurn(source, e);
@@ -1080,17 +1080,17 @@ namespace Evolve.Sim
         {
             // Layout: one tick value, then five ints per unit in `_units` order. Dead units have
             // cell -1, and Hp is clamped at 0.
-            var frame = new int[1 + _units.Count * 5];
+            var frame = new int[1 + _units.Count * Replay.Stride];
             frame[0] = _tick;
             for (int i = 0; i < _units.Count; i++)
             {
                 var u = _units[i];
-                int o = 1 + i * 5;
+                int o = 1 + i * Replay.Stride;
                 int flags = 0;
-                if (u.Alive) flags |= 1;
-                if (u.StunTicks > 0) flags |= 2;
-                if (u.BlindTicks > 0) flags |= 4;
-                if (u.BurnTicks > 0) flags |= 8;
+                if (u.Alive) flags |= Replay.FlagAlive;
+                if (u.StunTicks > 0) flags |= Replay.FlagStunned;
+                if (u.BlindTicks > 0) flags |= Replay.FlagBlinded;
+                if (u.BurnTicks > 0) flags |= Replay.FlagBurning;
                 frame[o] = u.Alive ? u.Cell : -1;
                 frame[o + 1] = Math.Max(0, u.Hp);
                 frame[o + 2] = u.Mana;
