@@ -44,7 +44,7 @@ public sealed class SimpleBot {
             var filling = fielded < player.Level;
             // A leveling bot climbs while there is gold to spend, and levels
             // before it rolls: its board surface is what it is fighting for.
-            if (Profile.LevelFirst && player.Level < Math.Min(targetLevel, Profile.LevelCap) && player.Gold >= 4 && match.BuyXp(playerIndex) == ActionError.None) continue;
+            if (Profile.LevelFirst && player.Level < Math.Min(targetLevel, Profile.LevelCap) && player.Gold >= Match.XpCost && match.BuyXp(playerIndex) == ActionError.None) continue;
 
             // The cheapest fielded unit measured in copies consumed, e.g. a star-two 2-cost counts
             // as 6; zero while filling, so every buy clears the discipline check.
@@ -59,7 +59,7 @@ public sealed class SimpleBot {
             // the lineup and not from combat luck.
             var simSeeds = simulate ? _rng.NextULong() : 0UL;
             var baseline = simulate ? EvaluateUnits(match, playerIndex, Strongest(player), simSeeds) : 0;
-            for (var slot = 0; slot < 5; slot++) {
+            for (var slot = 0; slot < Match.ShopSize; slot++) {
                 var id = player.Shop[slot];
                 if (id == null) continue;
                 var def = Catalog.Get(id);
@@ -113,16 +113,16 @@ public sealed class SimpleBot {
             // Level toward the target by buying XP with the leftover gold.
             if (player.Level < Profile.LevelCap
                 && fielded >= player.Level
-                && player.Gold - 4 >= reserve
+                && player.Gold - Match.XpCost >= reserve
                 && match.BuyXp(playerIndex) == ActionError.None) continue;
 
             // Climb toward the level plan before rolling.
-            if (player.Level < Math.Min(targetLevel, Profile.LevelCap) && player.Gold - 4 >= Math.Min(reserve, 10) && match.BuyXp(playerIndex) == ActionError.None) continue;
+            if (player.Level < Math.Min(targetLevel, Profile.LevelCap) && player.Gold - Match.XpCost >= Math.Min(reserve, 10) && match.BuyXp(playerIndex) == ActionError.None) continue;
 
             if (match.Round >= 3 && rerolls < maxRerolls) {
                 // Rolling stops once gold would dip below the reserve plus four, leaving one XP
                 // purchase, except in panic, which spends to zero.
-                if (player.Gold - 2 < (panic ? 0 : reserve + 4)) break;
+                if (player.Gold - Match.RerollCost < (panic ? 0 : reserve + Match.XpCost)) break;
                 if (match.Reroll(playerIndex) != ActionError.None) break;
                 rerolls++;
                 continue;
@@ -188,7 +188,7 @@ public sealed class SimpleBot {
                 if (u == null) continue;
                 // A full unit is still a target when it holds a component, which a new item can
                 // combine with.
-                if (u.Items.Count >= 3 && !u.Items.Exists(i => Items.Get(i).IsComponent)) continue;
+                if (u.Items.Count >= Items.MaxPerUnit && !u.Items.Exists(i => Items.Get(i).IsComponent)) continue;
                 if (best == null || u.Power > best.Power) best = u;
             }
             if (best == null) break;
@@ -330,7 +330,7 @@ public sealed class SimpleBot {
                 if (!usedCells.Add(cell)) continue;
                 // Cells are numbered row times 7 plus column, so cell 15 is column 1, row 2; a
                 // unit whose preferred cells are all taken is left out.
-                layout.Add(new Placement(u.Id, cell % 7, cell / 7));
+                layout.Add(new Placement(u.Id, cell % Arena.Cols, cell / Arena.Cols));
                 break;
             }
         }
@@ -344,7 +344,7 @@ public sealed class SimpleBot {
     List<Placement> Variant(List<Placement> layout) {
         var r = new List<Placement>(layout);
         var occupied = new HashSet<int>();
-        foreach (var pl in r) occupied.Add(pl.Row * 7 + pl.Col);
+        foreach (var pl in r) occupied.Add(pl.Row * Arena.Cols + pl.Col);
         // One move up to one per unit; a move onto an occupied cell is dropped, so fewer units may
         // shift.
         var moves = 1 + _rng.Next(Math.Max(1, r.Count));
@@ -354,9 +354,9 @@ public sealed class SimpleBot {
             // Shifts up to two columns and one row, clamped to the 7 by 4 half board.
             var col = Math.Max(0, Math.Min(6, pl.Col + _rng.Next(5) - 2));
             var row = Math.Max(0, Math.Min(3, pl.Row + _rng.Next(3) - 1));
-            var cell = row * 7 + col;
+            var cell = row * Arena.Cols + col;
             if (occupied.Contains(cell)) continue;
-            occupied.Remove(pl.Row * 7 + pl.Col);
+            occupied.Remove(pl.Row * Arena.Cols + pl.Col);
             occupied.Add(cell);
             r[i] = new Placement(pl.UnitId, col, row);
         }
@@ -444,13 +444,13 @@ public sealed class SimpleBot {
         var player = match.Players[playerIndex];
         var spawns = new List<CombatSpawn>();
         foreach (var pl in layout)
-            spawns.Add(new CombatSpawn { Team = 0, Unit = resolve != null ? resolve(pl.UnitId) : player.Find(pl.UnitId), Cell = Match.GlobalCell(0, pl.Row * 7 + pl.Col) });
+            spawns.Add(new CombatSpawn { Team = 0, Unit = resolve != null ? resolve(pl.UnitId) : player.Find(pl.UnitId), Cell = Match.GlobalCell(0, pl.Row * Arena.Cols + pl.Col) });
         foreach (var e in match.OpponentBoard(playerIndex)) {
             // Enemy Ids are shifted negative so they cannot collide with the player's unit Ids in
             // one combat.
             var enemy = new Unit { Id = -e.UnitId - 1, CreatureId = e.CreatureId, Stars = e.Stars, Branch = e.Branch, Awakened = e.Awakened };
             enemy.Items.AddRange(e.Items);
-            spawns.Add(new CombatSpawn { Team = 1, Unit = enemy, Cell = Match.GlobalCell(1, e.Row * 7 + e.Col) });
+            spawns.Add(new CombatSpawn { Team = 1, Unit = enemy, Cell = Match.GlobalCell(1, e.Row * Arena.Cols + e.Col) });
         }
 
         var score = 0;
