@@ -172,7 +172,7 @@ namespace Evolve.Sim
                 case ItemEffect.Tenacity: u.Tenacity = true; break;
                 case ItemEffect.Splash: u.SplashPct = 40; break;
                 case ItemEffect.Execute: u.ExecutePct = 40; break;
-                case ItemEffect.Heal: u.HealPulse = CritDamagePct; break;
+                case ItemEffect.Heal: u.HealPulse = 150; break;
                 case ItemEffect.Blind: u.BlindFirst = true; break;
                 case ItemEffect.Taunt: u.Taunt = true; break;
                 case ItemEffect.Range: u.Range += 1; break;
@@ -863,7 +863,7 @@ namespace Evolve.Sim
             // Aubeval au second palier : chaque allié encore en vie reçoit un bouclier.
             if (Tier(dst.Team, Origin.Aubeval) == 2)
                 foreach (var ally in _units)
-                    if (ally.Alive && ally != dst && ally.Team == dst.Team) GiveShield(ally, ally, CritDamagePct);
+                    if (ally.Alive && ally != dst && ally.Team == dst.Team) GiveShield(ally, ally, 150);
 
             dst.Alive = false;
             dst.Hp = 0;
