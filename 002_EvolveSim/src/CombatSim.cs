@@ -46,12 +46,12 @@ namespace Evolve.Sim
         private readonly List<PendingHit> _projectiles = new List<PendingHit>();
         private int _tick;
 
-        private readonly List<CU> _units = new List<CU>();
+        private readonly List<CombatUnit> _units = new List<CombatUnit>();
         /// <summary>
         /// The board has 56 cells, seven per row. `_prev` and `_queue` share this size for the path
         /// search.
         /// </summary>
-        private readonly CU[] _grid = new CU[Hex.CellCount];
+        private readonly CombatUnit[] _grid = new CombatUnit[Hex.CellCount];
         private readonly int[,] _originCount = new int[2, 7];
         private readonly int[,] _roleCount = new int[2, 7];
         /// <summary>
@@ -93,15 +93,15 @@ namespace Evolve.Sim
             ApplySynergies();
         }
 
-        private static CU Create(CombatSpawn s, SeasonDef season)
+        private static CombatUnit Create(CombatSpawn s, SeasonDef season)
         {
             var unit = s.Unit;
             var def = unit.Def;
             var form = def.Form(unit.Branch);
             int starPct = Unit.StatPct(unit.Stars);
-            int awkPct = unit.Awakened ? 125 : 100;
+            int awakenedPct = unit.Awakened ? 125 : 100;
 
-            var u = new CU
+            var u = new CombatUnit
             {
                 Id = unit.Id,
                 Team = s.Team,
@@ -109,9 +109,9 @@ namespace Evolve.Sim
                 Def = def,
                 Form = form,
                 Cell = s.Cell,
-                MaxHp = def.Hp * form.HpPct / 100 * starPct / 100 * awkPct / 100,
-                Ad = def.Ad * form.AdPct / 100 * starPct / 100 * awkPct / 100,
-                AbilityPct = Unit.AbilityPct(unit.Stars) * awkPct / 100,
+                MaxHp = def.Hp * form.HpPct / 100 * starPct / 100 * awakenedPct / 100,
+                Ad = def.Ad * form.AdPct / 100 * starPct / 100 * awakenedPct / 100,
+                AbilityPct = Unit.AbilityPct(unit.Stars) * awakenedPct / 100,
                 AsPct = def.AttackSpeed,
                 Range = def.Range,
                 Armor = def.Armor,
@@ -142,7 +142,7 @@ namespace Evolve.Sim
             return u;
         }
 
-        private static void ApplyItem(CU u, ItemDef it)
+        private static void ApplyItem(CombatUnit u, ItemDef it)
         {
             u.MaxHp += it.Hp;
             u.Ad += it.Ad;
@@ -254,10 +254,10 @@ namespace Evolve.Sim
                 if (Tier(team, Origin.Aubeval) > 0) { u.Armor += 15; u.Mr += 15; }
 
                 // Sylvanie : hâte.
-                int sy = Tier(team, Origin.Sylvanie);
-                if (sy > 0 && u.Def.Origin == Origin.Sylvanie)
-                    u.AsPct = u.AsPct * (sy == 2 ? 130 : 115) / 100;
-                if (sy == 2 && u.Def.Origin == Origin.Sylvanie) u.RegenPct += 2;
+                int sylvan = Tier(team, Origin.Sylvanie);
+                if (sylvan > 0 && u.Def.Origin == Origin.Sylvanie)
+                    u.AsPct = u.AsPct * (sylvan == 2 ? 130 : 115) / 100;
+                if (sylvan == 2 && u.Def.Origin == Origin.Sylvanie) u.RegenPct += 2;
 
                 // Fer : la carapace.
                 int iron = Tier(team, Origin.Fer);
@@ -410,7 +410,7 @@ namespace Evolve.Sim
             return n;
         }
 
-        private void Step(CU u)
+        private void Step(CombatUnit u)
         {
             if (!u.Alive) return;
 
@@ -500,7 +500,7 @@ namespace Evolve.Sim
         }
 
         /// <summary>Le coup part : au corps à corps tout de suite, à distance sous forme de projectile.</summary>
-        private void ReleaseAttack(CU u)
+        private void ReleaseAttack(CombatUnit u)
         {
             var target = u.WindupTarget;
             u.WindupTarget = null;
@@ -533,7 +533,7 @@ namespace Evolve.Sim
         }
 
         /// <summary>Ticks entre deux coups : 1 s à 100 % de vitesse d'attaque, 3 ticks au minimum.</summary>
-        private static int AttackInterval(CU u)
+        private static int AttackInterval(CombatUnit u)
         {
             // The speed is forced to at least 1 % so the division can never be by zero.
             int asPct = Math.Max(1, u.AsPct * (100 + u.AsBuffPct) / 100);
@@ -542,7 +542,7 @@ namespace Evolve.Sim
             return Math.Max(3, TicksPerSecond * 100 / asPct);
         }
 
-        private CU AcquireTarget(CU u)
+        private CombatUnit AcquireTarget(CombatUnit u)
         {
             // Provocation : pendant la première seconde, une unité sans cible prend un provocateur à 3 hexagones au plus.
             if (u.Target == null && _tick < TicksPerSecond)
@@ -555,7 +555,7 @@ namespace Evolve.Sim
             if (u.Target != null && u.Target.Alive && Hex.Distance(u.Cell, u.Target.Cell) <= u.Range)
                 return u.Target;
 
-            CU best = null;
+            CombatUnit best = null;
             int bestD = int.MaxValue;
             foreach (var e in _units)
             {
@@ -567,7 +567,7 @@ namespace Evolve.Sim
             return best;
         }
 
-        private void Attack(CU u, CU t)
+        private void Attack(CombatUnit u, CombatUnit t)
         {
             Emit(CombatEventType.Attack, u, t, 0);
             // A blinded attack emits Miss and stops there: no mana, no AttackCount, no on-hit
@@ -607,7 +607,7 @@ namespace Evolve.Sim
 
             if (u.SplashPct > 0)
             {
-                var near = new List<CU>();
+                var near = new List<CombatUnit>();
                 EnemiesWithin(u.Team, t.Cell, 1, near);
                 foreach (var n in near)
                     if (n != t && n.Alive) Deal(u, n, amount * u.SplashPct / 100, DamageKind.Physical);
@@ -618,11 +618,11 @@ namespace Evolve.Sim
         }
 
         /// <summary>Foudre : la cible, puis les deux ennemis les plus proches à deux hexagones au plus.</summary>
-        private void ChainLightning(CU u, CU first)
+        private void ChainLightning(CombatUnit u, CombatUnit first)
         {
-            var targets = new List<CU>();
+            var targets = new List<CombatUnit>();
             if (first.Alive) targets.Add(first);
-            var others = new List<CU>();
+            var others = new List<CombatUnit>();
             foreach (var e in _units)
                 if (e.Alive && e.Team != u.Team && e != first && Hex.Distance(first.Cell, e.Cell) <= 2)
                     others.Add(e);
@@ -639,7 +639,7 @@ namespace Evolve.Sim
             foreach (var t in targets) Deal(u, t, ChainDamage, DamageKind.Magic);
         }
 
-        private void Cast(CU u, CU current)
+        private void Cast(CombatUnit u, CombatUnit current)
         {
             var ability = u.Form.Ability;
             // Mana is reset and the cast counted before the target check, so a cast that finds no
@@ -647,7 +647,7 @@ namespace Evolve.Sim
             u.Mana = 0;
             u.Stats.Casts++;
 
-            CU target;
+            CombatUnit target;
             switch (ability.Target)
             {
                 case TargetRule.FarthestEnemy: target = Farthest(u); break;
@@ -665,7 +665,7 @@ namespace Evolve.Sim
             // Dégâts — de zone autour de la cible pour les sorts visant une case.
             if (ability.Damage > 0 || ability.StunTicks > 0 || ability.BlindTicks > 0 || ability.Burn || ability.DrainMana)
             {
-                var victims = new List<CU>();
+                var victims = new List<CombatUnit>();
                 if (!ability.TargetsAllies)
                 {
                     // Radius 0 hits only the target. Ally-targeting spells with radius 0 hit no
@@ -707,7 +707,7 @@ namespace Evolve.Sim
             // ou touchant chaque allié proche de la cible.
             if (ability.Heal > 0 || ability.Shield > 0 || ability.AttackSpeedPct > 0 || ability.ReflectPct > 0 || ability.Cleanse)
             {
-                var friends = new List<CU>();
+                var friends = new List<CombatUnit>();
                 // Spells that do not target allies apply their benefits to the caster.
                 if (!ability.TargetsAllies) friends.Add(u);
                 else if (ability.AllyCount > 1) LowestHpAllies(u.Team, ability.AllyCount, friends);
@@ -744,15 +744,15 @@ namespace Evolve.Sim
         }
 
         /// <summary>Ennemis à moins de [radius] hexagones d'une case.</summary>
-        private void EnemiesWithin(int team, int center, int radius, List<CU> into)
+        private void EnemiesWithin(int team, int center, int radius, List<CombatUnit> into)
         {
             foreach (var v in _units)
                 if (v.Alive && v.Team != team && Hex.Distance(center, v.Cell) <= radius) into.Add(v);
         }
 
-        private CU Farthest(CU u)
+        private CombatUnit Farthest(CombatUnit u)
         {
-            CU best = null; int bestD = -1;
+            CombatUnit best = null; int bestD = -1;
             foreach (var e in _units)
             {
                 if (!e.Alive || e.Team == u.Team) continue;
@@ -762,17 +762,17 @@ namespace Evolve.Sim
             return best;
         }
 
-        private CU LowestHpEnemy(CU u)
+        private CombatUnit LowestHpEnemy(CombatUnit u)
         {
-            CU best = null;
+            CombatUnit best = null;
             foreach (var e in _units)
                 if (e.Alive && e.Team != u.Team && (best == null || e.Hp < best.Hp)) best = e;
             return best;
         }
 
-        private CU LowestHpAlly(int team)
+        private CombatUnit LowestHpAlly(int team)
         {
-            CU best = null; long bestRatio = long.MaxValue;
+            CombatUnit best = null; long bestRatio = long.MaxValue;
             foreach (var e in _units)
             {
                 if (!e.Alive || e.Team != team) continue;
@@ -785,9 +785,9 @@ namespace Evolve.Sim
             return best;
         }
 
-        private void LowestHpAllies(int team, int count, List<CU> into)
+        private void LowestHpAllies(int team, int count, List<CombatUnit> into)
         {
-            var list = new List<CU>();
+            var list = new List<CombatUnit>();
             foreach (var e in _units) if (e.Alive && e.Team == team) list.Add(e);
             list.Sort((a, b) =>
             {
@@ -800,7 +800,7 @@ namespace Evolve.Sim
         }
 
         /// <summary>Dégâts nets après réduction des armures et multiplicateurs ; le bouclier absorbe d'abord.</summary>
-        private void Deal(CU src, CU dst, int amount, DamageKind kind)
+        private void Deal(CombatUnit src, CombatUnit dst, int amount, DamageKind kind)
         {
             if (!dst.Alive) return;
 
@@ -838,7 +838,7 @@ namespace Evolve.Sim
                 Deal(dst, src, amount * dst.ThornsPct / 100, DamageKind.True);
         }
 
-        private void Kill(CU dst, CU src)
+        private void Kill(CombatUnit dst, CombatUnit src)
         {
             // Gold is counted even if the victim then revives.
             if (src.Team != dst.Team && src.GoldKills > 0) { src.GoldKills--; src.Stats.GoldEarned++; }
@@ -874,7 +874,7 @@ namespace Evolve.Sim
             Emit(CombatEventType.Death, src, dst, 0);
         }
 
-        private void GainMana(CU u, int amount)
+        private void GainMana(CombatUnit u, int amount)
         {
             // Dead units never gain mana.
             if (!u.Alive) return;
@@ -884,7 +884,7 @@ namespace Evolve.Sim
         /// <summary>
         /// Prêtres : leurs soins et boucliers sont majorés selon le palier de prêtres du camp.
         /// </summary>
-        private int HealerBonus(CU src, int amount)
+        private int HealerBonus(CombatUnit src, int amount)
         {
             if (src.Def.Role != Role.Priest) return amount;
             int priest = Tier(src.Team, Role.Priest);
@@ -892,7 +892,7 @@ namespace Evolve.Sim
         }
 
         /// <summary>Sauvetage : un allié sous 25 % de ses PV est soigné ; compté une fois par allié.</summary>
-        private static void CheckSave(CU src, CU dst)
+        private static void CheckSave(CombatUnit src, CombatUnit dst)
         {
             if (dst == src) return;
             // The check runs before the heal is applied, so it sees Hp below 25 % before healing.
@@ -900,7 +900,7 @@ namespace Evolve.Sim
             if (dst.Hp * 4 < dst.MaxHp && src.Saved.Add(dst.Id)) src.Stats.Saves++;
         }
 
-        private void Heal(CU src, CU dst, int amount)
+        private void Heal(CombatUnit src, CombatUnit dst, int amount)
         {
             amount = HealerBonus(src, amount);
             // Overhealing is neither applied nor counted, and a full-Hp target produces no event.
@@ -912,7 +912,7 @@ namespace Evolve.Sim
             Emit(CombatEventType.Heal, src, dst, healed);
         }
 
-        private void GiveShield(CU src, CU dst, int amount)
+        private void GiveShield(CombatUnit src, CombatUnit dst, int amount)
         {
             amount = HealerBonus(src, amount);
             CheckSave(src, dst);
@@ -922,7 +922,7 @@ namespace Evolve.Sim
             Emit(CombatEventType.Shield, src, dst, amount);
         }
 
-        private void Stun(CU src, CU dst, int ticks)
+        private void Stun(CombatUnit src, CombatUnit dst, int ticks)
         {
             // A stun blocked by Tenacity counts no control and emits no event.
             if (dst.Tenacity) return;                 // ténacité : insensible aux étourdissements
@@ -931,7 +931,7 @@ namespace Evolve.Sim
             Emit(CombatEventType.Stun, src, dst, ticks);
         }
 
-        private void Blind(CU src, CU dst, int ticks)
+        private void Blind(CombatUnit src, CombatUnit dst, int ticks)
         {
             dst.BlindTicks = Math.Max(dst.BlindTicks, ticks);
             src.Stats.Controls++;
@@ -939,7 +939,7 @@ namespace Evolve.Sim
         }
 
         /// <summary>Brûlure : 2 % des PV max par seconde pendant 3 s, quel que soit le lanceur.</summary>
-        private static void ApplyBurn(CU src, CU dst)
+        private static void ApplyBurn(CombatUnit src, CombatUnit dst)
         {
             if (!dst.Alive) return;
             dst.BurnTicks = 3 * TicksPerSecond;
@@ -949,7 +949,7 @@ namespace Evolve.Sim
             dst.BurnSource = src;
         }
 
-        private void MoveTo(CU u, int cell)
+        private void MoveTo(CombatUnit u, int cell)
         {
             _grid[u.Cell] = null;
             u.Cell = cell;
@@ -962,7 +962,7 @@ namespace Evolve.Sim
             // Rows are cell / 7. The breath hits enemies in the three rows centred on row 3 for
             // team 0 and row 4 for team 1.
             int front = team == 0 ? 3 : 4;
-            CU source = null;
+            CombatUnit source = null;
             foreach (var u in _units)
                 if (u.Alive && u.Team == team && u.Def.Origin == Origin.Cendres) { source = u; break; }
             if (source == null) return;
@@ -977,14 +977,14 @@ namespace Evolve.Sim
             }
         }
 
-        private void AssassinLeap(CU u)
+        private void AssassinLeap(CombatUnit u)
         {
             var target = Farthest(u);
             if (target != null) LeapNear(u, target);
         }
 
         /// <summary>Se pose sur l'hexagone libre voisin de la cible le plus proche du départ ; sans place libre, ne bouge pas.</summary>
-        private void LeapNear(CU u, CU target)
+        private void LeapNear(CombatUnit u, CombatUnit target)
         {
             // Neighbours that are occupied, including by the leaper itself, are skipped. Ties go
             // to the first neighbour returned.
@@ -1006,7 +1006,7 @@ namespace Evolve.Sim
         /// Un pas vers l'hexagone libre le plus proche, suivant un BFS, d'où la cible est à portée ;
         /// sans chemin, il fait un pas de plus près de la cible.
         /// </summary>
-        private void MoveToward(CU u, CU target)
+        private void MoveToward(CombatUnit u, CombatUnit target)
         {
             // -2 marks an unvisited cell and -1 marks the start. Occupied cells are never queued,
             // but the start can be.
@@ -1057,7 +1057,7 @@ namespace Evolve.Sim
 
         // ------------------------------------------------------------------ replay & hash
 
-        private void Emit(CombatEventType type, CU src, CU dst, int amount)
+        private void Emit(CombatEventType type, CombatUnit src, CombatUnit dst, int amount)
         {
             int si = src != null ? src.Id : 0, di = dst != null ? dst.Id : 0;
             // Each event is folded into the hash whether or not a replay is recorded, so the hash
@@ -1067,7 +1067,7 @@ namespace Evolve.Sim
                 _replay.Events.Add(new CombatEvent { Tick = _tick, Type = type, Src = si, Dst = di, Amount = amount });
         }
 
-        private void Note(CombatEventType type, CU src, CU dst, int amount)
+        private void Note(CombatEventType type, CombatUnit src, CombatUnit dst, int amount)
         {
             // Notes go only to the replay and are not hashed. The crit itself still shows up in
             // the hashed damage amount.
@@ -1115,7 +1115,7 @@ namespace Evolve.Sim
         // ------------------------------------------------------------------ types internes
 
         /// <summary>État d'une unité pendant le combat.</summary>
-        private sealed class CU
+        private sealed class CombatUnit
         {
             public int Id;
             public int Team;
@@ -1141,12 +1141,12 @@ namespace Evolve.Sim
             public int AttackCount;
             public int WindupTicks;
             public int CastTicks;
-            public CU WindupTarget;
+            public CombatUnit WindupTarget;
             public int StunTicks;
             public int BlindTicks;
             public int BurnTicks;
             public int BurnPerSecond;
-            public CU BurnSource;
+            public CombatUnit BurnSource;
             public int AsBuffPct;
             public int AsBuffTicks;
             public int ReflectPct;
@@ -1175,7 +1175,7 @@ namespace Evolve.Sim
             public bool Taunt;
             public bool Revived;
             public int ManaOnHit;
-            public CU Target;
+            public CombatUnit Target;
             /// <summary>
             /// Units start alive with a neutral 100 % damage multiplier.
             /// </summary>
@@ -1199,8 +1199,8 @@ namespace Evolve.Sim
         private struct PendingHit
         {
             public int Tick;
-            public CU Src;
-            public CU Dst;
+            public CombatUnit Src;
+            public CombatUnit Dst;
         }
     }
 }
