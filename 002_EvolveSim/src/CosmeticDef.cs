@@ -89,7 +89,7 @@ public static class Cosmetics
         return list;
     }
 
-    public static CosmeticDef? Get(string? id) => id != null && ById.TryGetValue(id, out var decor) ? decor : null;
+    public static CosmeticDef? Get(string? id) => id != null && ById.TryGetValue(id, out var cosmetic) ? cosmetic : null;
 
     /// Possédé si gratuit, sinon s'il figure parmi les achats du profil.
     public static bool Owns(ICollection<string> owned, string? id) => Get(id) is { } c && (c.Free || owned.Contains(id!));

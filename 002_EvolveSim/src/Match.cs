@@ -827,18 +827,18 @@ public sealed class Match
         // Every unit not listed in placements has to fit on the bench.
         if (placements.Count > p.Level || owned.Count - placements.Count > BenchSize) return ActionError.InvalidLayout;
         var cells = new HashSet<int>();
-        var ids = new HashSet<Unit>();
+        var placedUnits = new HashSet<Unit>();
         foreach (var pl in placements)
         {
             if (pl.Col < 0 || pl.Col >= Arena.Cols || pl.Row < 0 || pl.Row >= Arena.Rows) return ActionError.InvalidCell;
             var u = p.Find(pl.UnitId);
             if (u == null) return ActionError.UnitNotFound;
             // Duplicate cells or units reject the whole layout before any state changes.
-            if (!cells.Add(pl.Row * Arena.Cols + pl.Col) || !ids.Add(u)) return ActionError.InvalidLayout;
+            if (!cells.Add(pl.Row * Arena.Cols + pl.Col) || !placedUnits.Add(u)) return ActionError.InvalidLayout;
         }
         var rest = new List<Unit>();
-        foreach (var u in p.Bench) if (u != null && !ids.Contains(u)) rest.Add(u);
-        foreach (var u in p.Board) if (u != null && !ids.Contains(u)) rest.Add(u);
+        foreach (var u in p.Bench) if (u != null && !placedUnits.Contains(u)) rest.Add(u);
+        foreach (var u in p.Board) if (u != null && !placedUnits.Contains(u)) rest.Add(u);
         Array.Clear(p.Board, 0, p.Board.Length);
         Array.Clear(p.Bench, 0, p.Bench.Length);
         foreach (var pl in placements) p.Board[pl.Row * Arena.Cols + pl.Col] = FindIn(owned, pl.UnitId);

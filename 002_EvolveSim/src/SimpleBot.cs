@@ -271,10 +271,10 @@ public sealed class SimpleBot {
         foreach (var u in units) {
             // Counted by distinct creature id, so two copies of one creature do not activate a
             // trait.
-            if (!origins.TryGetValue(u.Def.Origin, out var oo)) origins[u.Def.Origin] = oo = new HashSet<string>();
-            if (!roles.TryGetValue(u.Def.Role, out var rr)) roles[u.Def.Role] = rr = new HashSet<string>();
-            oo.Add(u.CreatureId);
-            rr.Add(u.CreatureId);
+            if (!origins.TryGetValue(u.Def.Origin, out var originIds)) origins[u.Def.Origin] = originIds = new HashSet<string>();
+            if (!roles.TryGetValue(u.Def.Role, out var roleIds)) roles[u.Def.Role] = roleIds = new HashSet<string>();
+            originIds.Add(u.CreatureId);
+            roleIds.Add(u.CreatureId);
         }
         var count = 0;
         foreach (var o in origins.Values) if (o.Count >= 2) count++;
