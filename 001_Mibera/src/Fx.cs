@@ -286,10 +286,10 @@ namespace Mibera
             var sol = ps.sizeOverLifetime; sol.enabled = true; sol.size = new ParticleSystem.MinMaxCurve(1f, size);
             if (drag > 0f)
             {
-                var drag2 = ps.limitVelocityOverLifetime;
-                drag2.enabled = true;
-                drag2.drag = drag;
-                drag2.multiplyDragByParticleSize = false;
+                var limit = ps.limitVelocityOverLifetime;
+                limit.enabled = true;
+                limit.drag = drag;
+                limit.multiplyDragByParticleSize = false;
             }
             var r = go.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = mat;
@@ -1186,8 +1186,8 @@ namespace Mibera
             _runeGround = System("Runes", Mat(add, runeTex, 2.6f), ParticleSystemRenderMode.HorizontalBillboard, 0f, Fade(0.1f, 0.7f), Curve(0.7f, 1f, true));
             _ringV = System("Ondes", Mat(add, TexRing, 1.6f), ParticleSystemRenderMode.Billboard, 0f, Fade(0f, 0.2f), Curve(0.3f, 1f, true));
             _sparksBig = System("Traits", Mat(add, TexStreak, 2.4f), ParticleSystemRenderMode.Stretch, 0f, Fade(0f, 0.6f), Curve(1f, 0.4f));
-            var sr2 = _sparksBig.GetComponent<ParticleSystemRenderer>();
-            sr2.velocityScale = 0.05f; sr2.lengthScale = 2.2f;
+            var sr = _sparksBig.GetComponent<ParticleSystemRenderer>();
+            sr.velocityScale = 0.05f; sr.lengthScale = 2.2f;
 
             // Les impacts s'élargissent plus que les particules : on agrandit la forme dans le temps.
             foreach (var ps in new[] { _runeGround, _ringV, _glowS, _ringS, _sparksS, _embersS })
