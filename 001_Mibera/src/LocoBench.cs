@@ -120,9 +120,9 @@ namespace Mibera
 							moving += dt;
 							// Under 30 degrees between facing and travel counts as facing the
 							// path; over 90 counts as walking backwards.
-							float g = Vector3.Angle(unit.transform.forward, vel);
-							if (g < 30f) ok += dt;
-							if (g > 90f) back += dt;
+							float angle = Vector3.Angle(unit.transform.forward, vel);
+							if (angle < 30f) ok += dt;
+							if (angle > 90f) back += dt;
 							clip = unit.Clip; clipSpeed += unit.ClipSpeed; clipN++;
 							for (int i = 0; i < feet.Length; i++)
 							{
