@@ -101,12 +101,12 @@ namespace Mibera
             buttons.pivot = new Vector2(0.5f, 0f);
             buttons.sizeDelta = new Vector2(0, 50);
             buttons.anchoredPosition = new Vector2(0, 12);
-            var grid = buttons.gameObject.AddComponent<HorizontalLayoutGroup>();
-            grid.childAlignment = TextAnchor.MiddleCenter;
-            grid.spacing = 6;
-            grid.childControlWidth = grid.childControlHeight = true;
-            grid.childForceExpandWidth = grid.childForceExpandHeight = true; // se partagent l'espace
-            grid.padding = new RectOffset(12, 12, 0, 0);
+            var bar = buttons.gameObject.AddComponent<HorizontalLayoutGroup>();
+            bar.childAlignment = TextAnchor.MiddleCenter;
+            bar.spacing = 6;
+            bar.childControlWidth = bar.childControlHeight = true;
+            bar.childForceExpandWidth = bar.childForceExpandHeight = true; // se partagent l'espace
+            bar.padding = new RectOffset(12, 12, 0, 0);
 
             _replayLabel = Button(buttons, font, Replay);
             _slowLabel = Button(buttons, font, ToggleSlow);
