@@ -134,7 +134,7 @@ namespace Mibera
             int n = Count(12);
             for (int i = 0; i < n; i++)
             {
-                var off = (Vector2)UnityEngine.Random.insideUnitCircle * 0.35f;
+                var off = UnityEngine.Random.insideUnitCircle * 0.35f;
                 Emit(_i._heal, pos + new Vector3(off.x, UnityEngine.Random.Range(0f, 0.6f), off.y), Vector3.up * UnityEngine.Random.Range(0.6f, 1.3f),
                     UnityEngine.Random.Range(0.06f, 0.12f), color, UnityEngine.Random.Range(0.6f, 0.9f));
             }
