@@ -254,7 +254,7 @@ namespace Mibera
 		{
 			// Seven columns per row; odd rows are offset, so the column shift upward depends on
 			// the parity of the row.
-			int col = cell % 7, row = cell / 7, odd = row % 2;
+			int col = cell % Hex.Cols, row = cell / Hex.Cols, odd = row % 2;
 			return Hex.Index(Mathf.Clamp(right ? col + odd : col - 1 + odd, 0, 6), row - 1);
 		}
 	}
