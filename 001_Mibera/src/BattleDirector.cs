@@ -241,23 +241,23 @@ namespace Mibera
                 if (_leapTick.TryGetValue(unit.Id, out int t) && tick - t < 10) continue;
 
                 // Durée du déplacement en ticks, un peu plus longue quand un autre pas suit.
-                const float _posStep = 9;
+                const float stepTicks = 9;
                 var target = Pos(cell);
-                bool tossed = false;
+                bool chained = false;
                 int dest = -1;
                 // Looks up to 12 ticks ahead for this unit's next different cell; a valid one
-                // marks the move as tossed toward that cell, a negative one ends the search
-                // without a toss.
+                // marks the move as chained toward that cell, a negative one ends the search
+                // without chaining.
                 for (int j = index + 1; j < _replay.Frames.Count && _replay.Frames[j][0] - tick <= 12; j++)
                 {
                     var next = _replay.Frames[j][i];
                     if (next == cell) continue;
-                    tossed = next >= 0;
+                    chained = next >= 0;
                     dest = next;
                     break;
                 }
-                // A plain step lasts 9 ticks (0.45 s), a tossed one 10 ticks (0.5 s).
-                unit.MoveTo(target, (tossed ? 10 : _posStep) * Tick, tossed, tossed ? Pos(dest) : (Vector3?)null);
+                // A plain step lasts 9 ticks (0.45 s), a chained one 10 ticks (0.5 s).
+                unit.MoveTo(target, (chained ? 10 : stepTicks) * Tick, chained, chained ? Pos(dest) : (Vector3?)null);
             }
         }
 
@@ -282,11 +282,11 @@ namespace Mibera
                 case CombatEventType.Projectile:
                     if (src == null || dst == null) break;
                     src.Shoot(dst.transform);
-                    bool eagle = Catalog.Get(src.HeroId).Role == Role.Arcanist;
+                    bool arcanist = Catalog.Get(src.HeroId).Role == Role.Arcanist;
                     Fx.Shoot(src.WeaponTip, dst.transform, e.Amount * Tick,
                         Color.Lerp(src.Element, Color.white, 0.35f),
-                        eagle ? 0.9f : 0.15f, // Gada : trajectoire convexe lue de loin
-                        eagle ? 0.24f : 0.34f); // Tordin : couvert, plate et rapide
+                        arcanist ? 0.9f : 0.15f, // Gada : trajectoire convexe lue de loin
+                        arcanist ? 0.24f : 0.34f); // Tordin : couvert, plate et rapide
                     break;
                 case CombatEventType.CastStart:
                     if (src != null) src.Channel(dst != null ? dst.transform : null, e.Amount * Tick);
