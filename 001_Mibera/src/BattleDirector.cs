@@ -87,8 +87,8 @@ namespace Mibera
                 var free = new List<int>();
                 // Team 0 takes rows 4 to 7 and team 1 rows 0 to 3, each 7 columns: 28 free cells,
                 // so size must stay at 28 or below.
-                for (int row = team == 0 ? 4 : 0; row < (team == 0 ? 8 : 4); row++)
-                    for (int col = 0; col < 7; col++)
+                for (int row = team == 0 ? Hex.RowsPerSide : 0; row < (team == 0 ? Hex.Rows : Hex.RowsPerSide); row++)
+                    for (int col = 0; col < Hex.Cols; col++)
                         free.Add(Hex.Index(col, row));
                 for (int i = 0; i < size; i++)
                 {
@@ -138,7 +138,7 @@ namespace Mibera
                 view.Ranged = def.Range > 1;
                 // Each frame packs the tick at index 0, then five ints per unit slot in replay
                 // order: cell, HP, mana, shield, status bits. Slot 2 starts at 1 + 2 * 5 = 11.
-                int i = 1 + s * 5;
+                int i = 1 + s * Replay.Stride;
                 view.Hp = first[i + 1];
                 view.Mana = first[i + 2];
                 view.Shield = first[i + 3];
@@ -225,13 +225,13 @@ namespace Mibera
             foreach (var kv in _slot)
             {
                 var unit = _units[kv.Key];
-                int i = 1 + kv.Value * 5;
+                int i = 1 + kv.Value * Replay.Stride;
                 unit.Hp = f[i + 1];
                 unit.Mana = f[i + 2];
                 unit.Shield = f[i + 3];
                 int statuses = f[i + 4];
                 // Bit 2 of the status word drives the stun pose; the other bits are not read here.
-                unit.SetStunned((statuses & 2) != 0);
+                unit.SetStunned((statuses & Replay.FlagStunned) != 0);
 
                 int cell = f[i];
                 // A negative cell means the unit is off the board, and dead units keep their last

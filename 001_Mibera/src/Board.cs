@@ -78,10 +78,10 @@ namespace Mibera
             var mesh = new Mesh { name = "Cases" };
 
             // 56 cells: 8 rows of 7, the same range the team-1 mirror in BattleDirector assumes.
-            for (int cell = 0; cell < 56; cell++)
+            for (int cell = 0; cell < Hex.CellCount; cell++)
             {
                 var c = CellToWorld(cell) + Vector3.up * 0.012f; // juste au-dessus du sol
-                var col = Hex.Row(cell) >= 4 // terrain allié plus lisible
+                var col = Hex.Row(cell) >= Hex.RowsPerSide // terrain allié plus lisible
                     ? new Color(1f, 0.97f, 0.85f, 0.22f)
                     : new Color(1f, 0.9f, 0.9f, 0.12f);
                 for (int i = 0; i < 6; i++)
