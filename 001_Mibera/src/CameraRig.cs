@@ -153,16 +153,16 @@ namespace Mibera
             for (int it = 0; it < 40; it++)
             {
                 var camPos = new Vector3(0f, 0f, mid) - fwd * dist;
-                float plan0 = ViewY(camPos, rot, new Vector3(0f, 0f,   MatchNear), tan);
-                float plan3 = ViewY(camPos, rot, new Vector3(0f, 0f, MatchFar), tan);
+                float nearY = ViewY(camPos, rot, new Vector3(0f, 0f,   MatchNear), tan);
+                float farY = ViewY(camPos, rot, new Vector3(0f, 0f, MatchFar), tan);
                 // The ratio of the current to the wanted screen span rescales the distance.
                 // Clamping to 0.7–1.4 per step limits overshoot.
-                dist *= Mathf.Clamp((plan3 - plan0) / (MatchFarY - MatchNearY), 0.7f, 1.4f);
-                float mL = (plan0 + plan3) * 0.5f;
+                dist *= Mathf.Clamp((farY - nearY) / (MatchFarY - MatchNearY), 0.7f, 1.4f);
+                float midY = (nearY + farY) * 0.5f;
                 float tgt = (MatchNearY + MatchFarY) * 0.5f;
                 // Slides the centre along Z so the midpoint of the two lines moves toward the
                 // target midpoint, 0.5825 with the defaults.
-                mid -= (tgt - mL) * dist * 0.6f;
+                mid -= (tgt - midY) * dist * 0.6f;
             }
             pos = new Vector3(0f, 0f, mid) - fwd * dist;
         }
