@@ -43,10 +43,6 @@ namespace Mibera
         public Vector3 OverridePos;
         public Quaternion OverrideRot = Quaternion.identity;
 
-        public CameraRig()
-        {
-        }
-
         /// <summary>
         /// Gives the current mode's framing without smoothing, punch or shake.
         /// </summary>
