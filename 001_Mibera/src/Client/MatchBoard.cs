@@ -77,8 +77,8 @@ namespace Mibera.Client
 
         public static Vector3 BenchPos(int slot)
         {
-            float world = Board.CellToWorld(Hex.Index(0, 7)).z - 1.45f;
-            return new Vector3((slot - 4) * BenchStep, 0f, world);
+            float z = Board.CellToWorld(Hex.Index(0, 7)).z - 1.45f;
+            return new Vector3((slot - 4) * BenchStep, 0f, z);
         }
 
         public void Show(bool on)
@@ -390,10 +390,10 @@ namespace Mibera.Client
 
         // Which cell or bench slot the cursor is nearest to, or null when it is
         // out of reach of all of them. This returns the pad's own world position.
-        Vector3? Target(Vector3 g, out bool bench, out int a, out int b)
+        Vector3? Target(Vector3 g, out bool bench, out int col, out int row)
         {
             bench = false;
-            a = b = -1;
+            col = row = -1;
             // This is the reach limit. A cursor that is not closer than this to any pad gets no
             // target.
             float best = 0.90000004f;
@@ -406,7 +406,7 @@ namespace Mibera.Client
                     float d = Vector2.Distance(new Vector2(p.x, p.z), new Vector2(g.x, g.z));
                     // Cells are checked before bench slots. The bench wins only when a slot is
                     // strictly closer than the best cell.
-                    if (d < best) { best = d; hit = p; bench = false; a = c; b = r; }
+                    if (d < best) { best = d; hit = p; bench = false; col = c; row = r; }
                 }
             }
             // Nine slots, the same count BuildPads draws.
@@ -414,7 +414,7 @@ namespace Mibera.Client
             {
                 var p = BenchPos(i);
                 float d = Vector2.Distance(new Vector2(p.x, p.z), new Vector2(g.x, g.z));
-                if (d < best) { best = d; hit = p; bench = true; a = i; b = 0; }
+                if (d < best) { best = d; hit = p; bench = true; col = i; row = 0; }
             }
             return hit;
         }
