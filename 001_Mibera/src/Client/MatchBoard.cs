@@ -398,9 +398,9 @@ namespace Mibera.Client
             // target.
             float best = 0.90000004f;
             Vector3? hit = null;
-            for (int r = 0; r < 4; r++)
+            for (int r = 0; r < Arena.Rows; r++)
             {
-                for (int c = 0; c < 7; c++)
+                for (int c = 0; c < Arena.Cols; c++)
                 {
                     var p = CellPos(c, r);
                     float d = Vector2.Distance(new Vector2(p.x, p.z), new Vector2(g.x, g.z));
@@ -410,7 +410,7 @@ namespace Mibera.Client
                 }
             }
             // Nine slots, the same count BuildPads draws.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < Match.BenchSize; i++)
             {
                 var p = BenchPos(i);
                 float d = Vector2.Distance(new Vector2(p.x, p.z), new Vector2(g.x, g.z));
@@ -443,7 +443,7 @@ namespace Mibera.Client
             var uvs = new List<Vector2>();
             var tris = new List<int>();
 
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < Match.BenchSize; i++)
             {
                 var p = BenchPos(i) + Vector3.up * 0.015f;
                 // This is the half-width of a pad. At 0.8976 wide a pad is just under the 1.02
