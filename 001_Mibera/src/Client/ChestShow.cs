@@ -341,7 +341,7 @@ namespace Mibera.Client
             Vector2 start = new Vector2(toCam.x, toCam.y) * invScale - new Vector2(rt.rect.width, rt.rect.height) * 0.5f;
             face.anchorMin = face.anchorMax = new Vector2(0.5f, 0.5f);
 
-            Sfx.Play(rare ? Snd.CardReveal + 1 : Snd.CardReveal, 1f);
+            Sfx.Play(rare ? Snd.CardRare : Snd.CardReveal, 1f);
             Fx.Impact(from, Vector3.up, rarity, rare ? 1.2f : 0.6f);
 
             float k = 0f;
