@@ -206,7 +206,7 @@ namespace Mibera.Client
             {
                 // Each knock lifts the lid a little further: 10°, 19°, then 28°. The sine brings
                 // it back closed at the end of each knock.
-                k = 10f + i * 9f;
+                float lift = 10f + i * 9f;
                 Sfx.Play(Snd.ChestKnock, 0.7f + i * 0.15f, 1f - i * 0.08f);
                 Fx.Impact(spot + Vector3.up * size * 0.36f, Vector3.up, color, 0.3f + i * 0.25f);
                 _app.Rig.Shake(0.12f + i * 0.08f);
@@ -215,7 +215,7 @@ namespace Mibera.Client
                 for (float a = 0f; a < 1f; a += Time.deltaTime / 0.22f)
                 {
                     if (hinge != null) hinge.localRotation = closed *
-                        Quaternion.AngleAxis(k * Mathf.Sin(a * Mathf.PI), Vector3.up);
+                        Quaternion.AngleAxis(lift * Mathf.Sin(a * Mathf.PI), Vector3.up);
                     chest.transform.position = spot + Vector3.up * 0.12f * Mathf.Sin(a * Mathf.PI) * (1 + i);
                     yield return null;
                 }
@@ -285,17 +285,17 @@ namespace Mibera.Client
             foreach (var s in shown) Destroy(s);
             var sum = Ui.Node(_root, "Recapitulatif");
             Ui.At(sum, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(0, 40), new Vector2(1600, 360));
-            int n = cards.Count, i2 = 0;
+            int n = cards.Count, index = 0;
             foreach (var card in cards.OrderBy(x => x.Cost))
             {
                 var face = CardFace(sum, card, 0.62f);
                 // Offsets are centred on zero: five cards give −2 to 2. Each step moves 190 px
                 // sideways, drops 14 px and tilts 4°, making a fan.
-                float off = i2 - (n - 1) * 0.5f;
+                float off = index - (n - 1) * 0.5f;
                 Ui.At(face, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
                     new Vector2(off * 190, -Mathf.Abs(off) * 14f), face.sizeDelta);
                 face.localRotation = Quaternion.Euler(0f, 0f, -off * 4f);
-                i2++;
+                index++;
             }
 
             bool done = false;
@@ -333,12 +333,12 @@ namespace Mibera.Client
             var face = CardFace(_root, card, 1f);
 
             // 상자 위치에서 가운데로
-            var toCam = _app.Rig.Cam.WorldToScreenPoint(from);
+            var onScreen = _app.Rig.Cam.WorldToScreenPoint(from);
             var rt = (RectTransform)_root.parent;
             // Converts screen pixels to units of the parent rect, scaled by height. It then shifts
             // the origin to the centre to match the centre anchors set below.
             float invScale = rt.rect.height / Screen.height;
-            Vector2 start = new Vector2(toCam.x, toCam.y) * invScale - new Vector2(rt.rect.width, rt.rect.height) * 0.5f;
+            Vector2 start = new Vector2(onScreen.x, onScreen.y) * invScale - new Vector2(rt.rect.width, rt.rect.height) * 0.5f;
             face.anchorMin = face.anchorMax = new Vector2(0.5f, 0.5f);
 
             Sfx.Play(rare ? Snd.CardRare : Snd.CardReveal, 1f);
