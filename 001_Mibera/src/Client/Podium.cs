@@ -67,10 +67,10 @@ public sealed class Podium : MonoBehaviour
     {
         // A place outside 1..5 is clamped, so 0 or a negative place takes the gold row and 7 takes
         // slate; the engraving still shows "?" for a place of 0 or less.
-        var w = Tones[Mathf.Clamp(_place, 1, 5) - 1];
-        var rim = Ui.Hex(w[0]);
-        var face = Ui.Hex(w[1]);
-        var edge = Ui.Hex(w[2]);
+        var tone = Tones[Mathf.Clamp(_place, 1, 5) - 1];
+        var rim = Ui.Hex(tone[0]);
+        var face = Ui.Hex(tone[1]);
+        var edge = Ui.Hex(tone[2]);
         var shader = Shader.Find("Mibera/Hero");
         Solid("Studio", Cyclorama(), shader, Color.Lerp(Ui.Plum, Ui.PlumLight, 0.55f), Color.Lerp(Ui.PlumLight, face, 0.25f));
 
