@@ -90,7 +90,7 @@ namespace Mibera.Client {
       RectTransform area = Ui.Node(box.transform, "Podium");
       Ui.At(area, new Vector2(.5f, 1f), new Vector2(.5f, 1f), new Vector2(0, -112), new Vector2(740, 250));
       Canvas.ForceUpdateCanvases();
-      var team = new System.Collections.Generic.List<UnitDto> {
+      var team = new List<UnitDto> {
         new UnitDto { id = 1, creature = "brokk", stars = 3 },
         new UnitDto { id = 2, creature = "elinor", stars = 2 },
         new UnitDto { id = 3, creature = "braisou", branch = "A", stars = 2 },
@@ -399,7 +399,7 @@ namespace Mibera.Client {
     /// The pulse stops by itself once the glow is destroyed, as a destroyed Image compares equal to
     /// null.
     /// </summary>
-    static System.Collections.IEnumerator Pulse(Image img) {
+    static IEnumerator Pulse(Image img) {
       while (img != null) {
         // Alpha swings between 0.1 and 1.0, about once a second.
         float k = 0.55f + 0.45f * Mathf.Sin(Time.unscaledTime * 6f);

@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Generic;
 using Evolve.Sim;
 using UnityEngine;
 using UnityEngine.UI;
@@ -42,12 +44,12 @@ public sealed class Podium : MonoBehaviour
     private RenderTexture _rt;
     private Camera _cam;
     private int _place;
-    private readonly System.Collections.Generic.List<UnitView> _heroes = new();
+    private readonly List<UnitView> _heroes = new();
     private float _t;
     // Meshes and materials made for this studio alone, released with it.
-    private readonly System.Collections.Generic.List<Object> _made = new();
+    private readonly List<Object> _made = new();
 
-    public static Podium Show(RectTransform slot, System.Collections.Generic.IList<UnitDto> best, int place)
+    public static Podium Show(RectTransform slot, IList<UnitDto> best, int place)
     {
         var root = new GameObject("Podium");
         root.transform.position = Origin;
@@ -63,7 +65,7 @@ public sealed class Podium : MonoBehaviour
     /// Builds the backdrop, the halo, the plinths with their heroes, and the camera
     /// that renders the set into the slot.
     /// </summary>
-    private void Build(RectTransform slot, System.Collections.Generic.IList<UnitDto> best)
+    private void Build(RectTransform slot, IList<UnitDto> best)
     {
         // A place outside 1..5 is clamped, so 0 or a negative place takes the gold row and 7 takes
         // slate; the engraving still shows "?" for a place of 0 or less.
@@ -165,7 +167,7 @@ public sealed class Podium : MonoBehaviour
         PlaceCamera(0f);
     }
 
-    private System.Collections.IEnumerator Arrive(UnitView v, Vector3 stand, float delay, int slot)
+    private IEnumerator Arrive(UnitView v, Vector3 stand, float delay, int slot)
     {
         // Hidden until its turn, then dropped onto the plinth.
         v.gameObject.SetActive(false);
@@ -289,10 +291,10 @@ public sealed class Podium : MonoBehaviour
     private static Mesh Cyclorama()
     {
         // A floor piece, a curved wall rising from it, and a closing strip up to 9 m.
-        var v = new System.Collections.Generic.List<Vector3>();
-        var n = new System.Collections.Generic.List<Vector3>();
-        var t = new System.Collections.Generic.List<int>();
-        var rows = new System.Collections.Generic.List<(Vector3, Vector3)>
+        var v = new List<Vector3>();
+        var n = new List<Vector3>();
+        var t = new List<int>();
+        var rows = new List<(Vector3, Vector3)>
         {
             (new Vector3(0f, 0f, -5f), Vector3.up),
             (new Vector3(0f, 0f, 1.6f), Vector3.up),
@@ -330,9 +332,9 @@ public sealed class Podium : MonoBehaviour
     /// <summary>A hexagonal prism with a small bevel at the rim, built flat-shaded.</summary>
     private static Mesh Prism(float r, float h, int sides, float bevel = 0f)
     {
-        var verts = new System.Collections.Generic.List<Vector3>();
-        var normals = new System.Collections.Generic.List<Vector3>();
-        var tris = new System.Collections.Generic.List<int>();
+        var verts = new List<Vector3>();
+        var normals = new List<Vector3>();
+        var tris = new List<int>();
         Vector3 P(float rad, float y, int k)
         {
             // The half-step offset of pi/sides puts a flat facet, not a corner, facing ±z.
