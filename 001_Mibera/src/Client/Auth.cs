@@ -243,11 +243,11 @@ namespace Mibera.Client
             var raw = new byte[32];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(raw);
             var verifier = Base64Url(raw);
-            string connect;
-            using (var sha = SHA256.Create()) connect = Base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
+            string challenge;
+            using (var sha = SHA256.Create()) challenge = Base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
 
             var query = "provider=" + provider + "&redirect_to=" + Uri.EscapeDataString(redirect)
-                      + "&code_challenge=" + connect + "&code_challenge_method=s256";
+                      + "&code_challenge=" + challenge + "&code_challenge_method=s256";
             string previousToken = _s?.access, previousUser = User?.Id;
             // Anonymous players get the provider identity attached to their current account;
             // everyone else, or forceLogin, signs in directly.
