@@ -99,12 +99,12 @@ namespace Mibera.Client
                 // The camera sweeps 60° of azimuth and starts up to 18° higher (capped at 70°) and
                 // 30% farther away.
                 var a = Mathf.LerpAngle(az + 60f, az, e);        // traverse la face du plateau
-                var hh = Mathf.Lerp(Mathf.Min(70f, el + 18f), el, e);
-                var dd = Mathf.Lerp(dist * 1.3f, dist, e);
+                var elevation = Mathf.Lerp(Mathf.Min(70f, el + 18f), el, e);
+                var distance = Mathf.Lerp(dist * 1.3f, dist, e);
                 var fp = Vector3.Lerp(center, focus, e);
-                var dir = new Vector3(Mathf.Sin(a * Mathf.Deg2Rad) * Mathf.Cos(hh * Mathf.Deg2Rad),
-                    Mathf.Sin(hh * Mathf.Deg2Rad), Mathf.Cos(a * Mathf.Deg2Rad) * Mathf.Cos(hh * Mathf.Deg2Rad));
-                _rig.OverridePos = fp + dir * dd;
+                var dir = new Vector3(Mathf.Sin(a * Mathf.Deg2Rad) * Mathf.Cos(elevation * Mathf.Deg2Rad),
+                    Mathf.Sin(elevation * Mathf.Deg2Rad), Mathf.Cos(a * Mathf.Deg2Rad) * Mathf.Cos(elevation * Mathf.Deg2Rad));
+                _rig.OverridePos = fp + dir * distance;
                 var look = Quaternion.LookRotation(fp - _rig.OverridePos, Vector3.up);
                 // The e⁴ weight keeps the view locked on the moving focus for most of the path. It
                 // hands over to the final rotation only near the end.
