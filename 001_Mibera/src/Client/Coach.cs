@@ -105,7 +105,7 @@ public sealed class Coach : MonoBehaviour
         var spares = me.bench.Count(u => u != null);
         // A tip stays available while its stored count is below its cap. For example, "pair" is
         // shown on six occasions in all.
-        bool Can(string at) => Count(at) < Max[at];
+        bool Can(string tip) => Count(tip) < Max[tip];
 
         // 1. Plateau vide alors que le banc a des unités : les poser.
         if (Can("place") && board.Count == 0 && spares > 0)
@@ -152,14 +152,14 @@ public sealed class Coach : MonoBehaviour
         {
             // Counts each distinct creature on the board once per trait. Duplicates are skipped
             // through ours, so a doubled unit does not add to a trait twice.
-            var sides = new Dictionary<string, int>();
+            var traits = new Dictionary<string, int>();
             var ours = new HashSet<string>();
             foreach (var b in board)
                 if (ours.Add(b.unit.creature))
                 {
                     var d = Catalog.Get(b.unit.creature);
                     foreach (var key in new[] { "origin." + d.Origin, "role." + d.Role })
-                        sides[key] = sides.TryGetValue(key, out var x) ? x + 1 : 1;
+                        traits[key] = traits.TryGetValue(key, out var x) ? x + 1 : 1;
                 }
             for (var i = 0; i < me.shop.Count; i++)
             {
@@ -169,7 +169,7 @@ public sealed class Coach : MonoBehaviour
                 if (string.IsNullOrEmpty(id) || ours.Contains(id) || me.gold < Catalog.Get(id).Cost) continue;
                 var d = Catalog.Get(id);
                 foreach (var key in new[] { "origin." + d.Origin, "role." + d.Role })
-                    if (sides.TryGetValue(key, out var had) && had is 1 or 3)
+                    if (traits.TryGetValue(key, out var had) && had is 1 or 3)
                         return new Tip { Id = "synergy", Params = ["name", Loc.Name(id), "trait", Loc.T(key)], Glow = ShopCard?.Invoke(i) };
             }
         }
