@@ -132,7 +132,7 @@ public sealed class Coach : MonoBehaviour
             return new Tip { Id = "items", Glow = Items };
 
         // 5. Banc plein : on vend.
-        if (Can("benchfull") && spares >= 9)
+        if (Can("benchfull") && spares >= Match.BenchSize)
             return new Tip { Id = "benchfull", Glow = Shop };
 
         // 6. Peu de points de vie mais de l'or en réserve.

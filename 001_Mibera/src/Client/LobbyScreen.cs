@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Evolve.Sim;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -145,7 +146,7 @@ namespace Mibera.Client {
       var slots = Ui.Node(_main, "Coffres");
       Ui.At(slots, new Vector2(.5f, 0), new Vector2(.5f, 0), new Vector2(0, 40), new Vector2(1200, 210));
       Ui.Row(slots, 20);
-      for (int i = 0; i < (_coll.slots > 0 ? _coll.slots : 4); i++) Slot(slots, _coll.chests.FirstOrDefault(c => c.slot == i));
+      for (int i = 0; i < (_coll.slots > 0 ? _coll.slots : Collection.ChestSlots); i++) Slot(slots, _coll.chests.FirstOrDefault(c => c.slot == i));
     }
 
     void Menu(RectTransform row, string key, Look look, Action act)

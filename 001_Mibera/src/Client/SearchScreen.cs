@@ -105,7 +105,7 @@ public sealed class SearchScreen : MonoBehaviour
         foreach (var s in _slots) { s.color = new Color(1, 1, 1, 0.06f); s.transform.localScale = Vector3.one; }
         foreach (var f in _faces) { f.enabled = false; }
         // The player's own seat is lit at once, shown as 1 of 6 until the server reports a size.
-        Fill(1, 6);
+        Fill(1, Match.DefaultPlayers);
 
         try
         {
@@ -167,7 +167,7 @@ public sealed class SearchScreen : MonoBehaviour
             if (q.status == "matched")
             {
                 // Bursts, not a trickle: the room fills, then the match builds.
-                Fill(q.size > 0 ? q.size : 6, q.size > 0 ? q.size : 6);
+                Fill(q.size > 0 ? q.size : Match.DefaultPlayers, q.size > 0 ? q.size : Match.DefaultPlayers);
                 // Clearing the ticket first means a Cancel during the 0.7 s pause makes no cancel
                 // call for an already matched ticket.
                 _ticket = null;
@@ -179,7 +179,7 @@ public sealed class SearchScreen : MonoBehaviour
 
             // Integer division floors to whole seconds, so 2999 ms reads as 2.
             _time.text = Loc.T("ui.searchTime", "n", q.waitedMs / 1000);
-            if (q.found > 0) { Fill(q.found, q.size > 0 ? q.size : 6); }
+            if (q.found > 0) { Fill(q.found, q.size > 0 ? q.size : Match.DefaultPlayers); }
             _hint.text = Loc.T("ui.searchHint");
             yield return new WaitForSeconds(0.5f);
         }
