@@ -164,9 +164,8 @@ namespace Mibera.Client {
       img.preserveAspect = true;
       var name = Ui.Label(box, Loc.T("chest." + c.kind), 24, Ui.Cream);
       Ui.At(name.rectTransform, new Vector2(.5f, 1), new Vector2(.5f, 1), new Vector2(0, -100), new Vector2(250, 34));
-      var chest = c;
       if (c.state == "ready") {
-        SlotButton(box, Loc.T("lobby.open"), Look.Green, () => { if (!Busy) StartCoroutine(Open(chest)); });
+        SlotButton(box, Loc.T("lobby.open"), Look.Green, () => { if (!Busy) StartCoroutine(Open(c)); });
       } else if (c.state == "unlocking") {
         var left = Ui.Label(box, Loc.T("lobby.unlocking", "t", Clock(c.remainingMs)), 22, Ui.Gold);
         Ui.At(left.rectTransform, new Vector2(.5f, 0), new Vector2(.5f, 0), new Vector2(0, 20), new Vector2(250, 56));
@@ -174,7 +173,7 @@ namespace Mibera.Client {
       } else {
         var time = Ui.Label(box, Clock(c.durationMs), 20, Ui.Muted);
         Ui.At(time.rectTransform, new Vector2(.5f, 1), new Vector2(.5f, 1), new Vector2(0, -130), new Vector2(250, 26));
-        SlotButton(box, Loc.T("lobby.unlock"), Look.Blue, () => Unlock(chest));
+        SlotButton(box, Loc.T("lobby.unlock"), Look.Blue, () => Unlock(c));
       }
     }
 
