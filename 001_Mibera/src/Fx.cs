@@ -1086,7 +1086,7 @@ namespace Mibera
         // Lumière ponctuelle — pool borné de 4 sources, coupée en qualité mobile.
         void Flash(Vector3 p, Color c, float intensity, float range, float life)
         {
-            // No point lights are used at Mobile quality.
+            // No point lights are used at Low quality.
             if (Quality.Current == Quality.Tier.Low) return;
             Light l = _lights.Find(x => !x.gameObject.activeSelf);
             if (l == null)

@@ -132,7 +132,7 @@ public sealed class Podium : MonoBehaviour
         // gets a usable texture. For example, a 600x300 slot at scale 1.5 gives 900x450.
         var width = Mathf.Clamp(Mathf.RoundToInt(slot.rect.width * px), 256, 2048);
         var height = Mathf.Clamp(Mathf.RoundToInt(slot.rect.height * px), 128, 1024);
-        // Mobile renders without MSAA, and other tiers use 4x.
+        // The Low tier renders without MSAA, and the other tiers use 4x.
         _rt = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32) { name = "Podium", antiAliasing = Quality.Current == Quality.Tier.Low ? 1 : 4 };
 
         var camGo = new GameObject("CameraPodium");
